@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using System.Windows;
+
+using D20RulesEngine;
+using RulesEngineCommon;
+using AlviVik.XAMLUtilities;
+
+namespace CharTracker
+{
+    public class PanelModelBasicAttack : PanelDataModelBase
+    {
+        private ObservableList<WeaponSelection> _selectedWeapons;
+        private BasicAttackHolder _weaponHolder;
+
+        [OwnedList()]
+        public ObservableList<WeaponSelection> SelectedWeapons { get { return _selectedWeapons; } set { UpdatePropertyValue("SelectedWeapons", ref _selectedWeapons, value); } }
+
+        public BasicAttackHolder WeaponHolder { get { return _weaponHolder; } protected set { _weaponHolder = value; } }
+
+        private List<string> _selectionList;
+        public List<string> SelectionList { get { return _selectionList; } protected set { _selectionList = value; } }
+
+        public PanelModelBasicAttack(ICharacterBuilderState builder, MobilePanel panel, PanelTypes type, List<string> selections) : base (builder, panel, type)
+        {
+            SelectedWeapons = new ObservableList<WeaponSelection>();            
+            SelectionList = selections;
+            UpdatePanel();
+        }
+
+        public override void UpdatePanel()
+        {
+            // The holder is rebuilt from SelectionList, so choices made in the old holder are lost
+            // unless SetSelections ran first.
+            WeaponHolder = new BasicAttackHolder(_parent.ParentDisplay, SelectionList);
+
+            SelectedWeapons.Clear();
+
+            foreach (WeaponSelection wsh in WeaponHolder.GetBasicAttackWeapons)
+            {
+                if(wsh.Selected)
+                    SelectedWeapons.Add(wsh);
+            }
+        }
+
+        /// <summary>
+        /// Copies the holder's current choices back so the next UpdatePanel keeps them.
+        /// </summary>
+        public void SetSelections()
+        {
+            SelectionList = WeaponHolder.GetSelectedWeaponsList();
+        }
+
+        protected override string SerializeSpecific()
+        {
+            // Default basic attacks serialize as an empty string.
+            if (!WeaponHolder.IsDefaultBasicAttacks())
+                return WeaponHolder.GetSelectedWeaponsString();
+            else
+                return "";
+        }
+    }
+}
