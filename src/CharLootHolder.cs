@@ -1,8 +1,7 @@
 using System;
 using System.Windows;
 
-using D20;
-using RulesEngine;
+using D20RulesEngine;
 
 namespace CharTracker
 {

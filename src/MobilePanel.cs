@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 using RulesEngineCommon;
-using CharTracker.View;
 using AlviVik.XAMLUtilities;
 
 namespace CharTracker

@@ -7,9 +7,8 @@ using System.Printing;
 using System.Windows.Documents;
 using System.Windows.Controls;
 
-using D20;
-using RulesEngine;
-using CharacterBuilder;
+using D20RulesEngine;
+using RulesEngineCommon;
 using AlviVik.XAMLUtilities;
 
 namespace CharTracker

@@ -1,4 +1,3 @@
-using XamlUtilities;
 
 namespace CharTracker
 {

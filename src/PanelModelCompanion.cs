@@ -1,12 +1,10 @@
 using System;
 
 
-using D20;
-using RulesEngine;
-using CharacterBuilder;
+using D20RulesEngine;
+using RulesEngineCommon;
 using AlviVik.XAMLUtilities;
 
-using RulesEngineCommon.Const;
 using RulesEngineCommon.Companion;
 
 namespace CharTracker

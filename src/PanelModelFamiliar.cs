@@ -2,16 +2,12 @@ using System.Printing;
 using System.Windows;
 using System.Windows.Controls;
 
-using D20;
-using CharacterBuilder;
+using D20RulesEngine;
 
 using AlviVik.XAMLUtilities;
 
 using RulesEngineCommon.Companion;
-using RulesEngineCommon.Const;
-using RulesEngineCommon.Mutables;
-using RulesEngineCommon.Util;
-using RulesEngine;
+using RulesEngineCommon;
 
 using System.Windows.Threading;
 

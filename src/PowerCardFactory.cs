@@ -10,9 +10,7 @@ using System.Windows.Controls.Primitives;
 using System.Xml.Serialization;
 using System.Xml.Linq;
 
-using D20;
-using RulesEngine;
-using CharacterBuilder;
+using D20RulesEngine;
 using AlviVik.XAMLUtilities;
 
 namespace CharTracker

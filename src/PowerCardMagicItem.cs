@@ -5,7 +5,6 @@ using System.Xml.Linq;
 using AlviVik.XAMLUtilities;
 using System.Windows;
 using RulesEngineCommon;
-using AlviVik.MdD.Common;
 using CharTracker.Properties;
 using D20RulesEngine;
 

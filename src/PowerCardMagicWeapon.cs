@@ -2,7 +2,6 @@ using System;
 using AlviVik.XAMLUtilities;
 using System.Windows;
 using RulesEngineCommon;
-using AlviVik.MdD.Common;
 using D20RulesEngine;
 using CharTracker.Properties;
 

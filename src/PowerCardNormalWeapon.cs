@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using RulesEngineCommon;
-using AlviVik.MdD.Common;
 using D20RulesEngine;
 using AlviVik.XAMLUtilities;
 using CharTracker.Properties;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Windows;
-using AlviVik.MdD.Common;
 using CharTracker.Properties;
 using D20RulesEngine;
 using RulesEngineCommon;

@@ -8,9 +8,7 @@ using System.Windows.Controls;
 using System.Xml.Linq;
 using AlviVik.XAMLUtilities;
 using RulesEngineCommon;
-using CharBuilderHelpers = AlviVik.XAMLUtilities.BuilderUtilities.CharacterBuilderHelpers;
 using D20RulesEngine;
-using D20RulesEngine.Enums;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
 
@@ -61,7 +59,7 @@ namespace CharTracker {
             : base(parent, type, book) {
             _rulesElem = rulesElem;
             if (null != _rulesElem) {
-                _bah = new BasicAttackHolder(_parent, new List<string>(), _workspace.RulesElementName(_rulesElem));
+                _bah = new BasicAttackHolder(_parent, new List<string>(), _workspace.RulesElementName(_rulesElem), false);
             }
             else {
                 _bah = new BasicAttackHolder(_parent, new List<string>());

@@ -1,5 +1,4 @@
 using System.Windows;
-using AlviVik.MdD.Common;
 using CharTracker.Properties;
 using AlviVik.XAMLUtilities;
 using RulesEngineCommon;

@@ -17,4 +17,26 @@ namespace CharTracker
         public POINT maxPosition;
         public RECT normalPosition;
     }
+
+    /// <summary>
+    /// Win32 POINT, laid out as the native structure.
+    /// </summary>
+    [Serializable, StructLayout(LayoutKind.Sequential)]
+    public struct POINT
+    {
+        public int X;
+        public int Y;
+    }
+
+    /// <summary>
+    /// Win32 RECT, laid out as the native structure.
+    /// </summary>
+    [Serializable, StructLayout(LayoutKind.Sequential)]
+    public struct RECT
+    {
+        public int Left;
+        public int Top;
+        public int Right;
+        public int Bottom;
+    }
 }
