@@ -31,12 +31,6 @@ namespace AlviVik.XAMLUtilities
     }
     public static class PropertyUpdateData { public static PropertyUpdatePropertyData GetPropertyUpdateData(Type type, string propertyName) { throw null; } }
     public class ScalingTextBlock : TextBlock { public float MinScale { get; set; } public TextBlock TextBlock { get { throw null; } } }
-    public unsafe class CharLootID
-    {
-        public CharLootID(D20RulesEngine.D20Workspace ws, D20RulesEngine.CharLoot* loot) { throw null; }
-        public static CharLootID FromXML(System.Xml.XmlReader reader) { throw null; }
-        public string ToXMLString() { throw null; }
-    }
     [AttributeUsage(AttributeTargets.All)] public class PropertyStorageAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.All)] public class CallOnChangedMethodAttribute : PropertyStorageAttribute { public string MethodName { get; set; } }
     [AttributeUsage(AttributeTargets.All)] public class OwnedListAttribute : Attribute { }
