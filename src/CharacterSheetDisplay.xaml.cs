@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -1375,7 +1376,7 @@ namespace CharTracker
         public void ShowEasterEggCard() {
             var hasEasterCard = false;
             foreach (var pc in PowerCardList) {
-                if ("Aloecius" == pc.Type) {
+                if ("Aloecius" == pc.InternalId) {
                     pc.Visibility = Visibility.Visible;
                     hasEasterCard = true;
                     break;
@@ -2757,9 +2758,9 @@ namespace CharTracker
             }
 
             _oldMargin = model.PanMargin;
-            _workspace.SetTextString("PortraitZoomScale", model.ScaleFactor.ToString());
-            _workspace.SetTextString("PortraitLeftMargin", _oldMargin.Left.ToString());
-            _workspace.SetTextString("PortraitTopMargin", _oldMargin.Top.ToString());
+            _workspace.SetTextString("PortraitZoomScale", model.ScaleFactor.ToString(CultureInfo.InvariantCulture));
+            _workspace.SetTextString("PortraitLeftMargin", _oldMargin.Left.ToString(CultureInfo.InvariantCulture));
+            _workspace.SetTextString("PortraitTopMargin", _oldMargin.Top.ToString(CultureInfo.InvariantCulture));
             UpdateWorkspace(true);
         }
 

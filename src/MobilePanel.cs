@@ -10,6 +10,15 @@ namespace CharTracker
 {
     public static class PanelFactory
     {
+        /// <summary>
+        /// The selection labels of a workspace or basic-attack panel: every key of its layout
+        /// entry but the "Expanded" flag that Serialize adds for a collapsed panel.
+        /// </summary>
+        public static List<string> GetLabels(HashTable custHash)
+        {
+            return custHash.GetKeys().FindAll(key => "Expanded" != key);
+        }
+
         public static MobilePanel CreatePanelByStringType(string type)
         {
             MobilePanel mp = new MobilePanel();
@@ -100,7 +109,7 @@ namespace CharTracker
                     List<string> awLabels = new List<string>();
                     if (mp.CustHash != null && mp.CustHash.Count > 0)
                     {
-                        awLabels = mp.CustHash.GetKeys();
+                        awLabels = GetLabels(mp.CustHash);
                     }
                     // Attack and damage workspaces share one model and are told apart only by the
                     // type passed in.
@@ -111,7 +120,7 @@ namespace CharTracker
                     List<string> dwLabels = new List<string>();
                     if (mp.CustHash != null && mp.CustHash.Count > 0)
                     {
-                        dwLabels = mp.CustHash.GetKeys();
+                        dwLabels = GetLabels(mp.CustHash);
                     }
                     mp.Content = new PanelModelComboWorkspace(builder, mp, type, dwLabels);                    
                     break;
@@ -120,7 +129,7 @@ namespace CharTracker
                     List<string> baLabels = new List<string>();
                     if (mp.CustHash != null && mp.CustHash.Count > 0)
                     {
-                        baLabels = mp.CustHash.GetKeys();
+                        baLabels = GetLabels(mp.CustHash);
                     }
                     mp.Content = new PanelModelBasicAttack(builder, mp, type, baLabels);
                     break;
@@ -177,6 +186,14 @@ namespace CharTracker
                     mp.Content = new PanelModelCharacterNotes(builder, mp, type, height);
                     break;
 
+            }
+
+            // A collapsed panel's entry carries "Expanded=False": its model starts collapsed, and
+            // the panel hides its content once its template is applied.
+            PanelDataModelBase model = mp.Content as PanelDataModelBase;
+            if (null != model && "False" == mp.CustHash.Lookup("Expanded"))
+            {
+                model.IsExpanded = false;
             }
 
             // GetNameString returns null for header types; the header then keeps a null title.

@@ -589,6 +589,22 @@ namespace CharTracker
             this.Opacity = 1.0;
         }
 
+        /// <summary>
+        /// A panel whose model starts collapsed (restored from its layout entry) hides its content
+        /// as soon as the template's StackPanel exists.
+        /// </summary>
+        public override void OnApplyTemplate()
+        {
+            base.OnApplyTemplate();
+            PanelDataModelBase model = this.Content as PanelDataModelBase;
+            if (model != null && !model.IsExpanded)
+            {
+                // The click handler toggles, so it is handed the expanded state it collapses from.
+                model.IsExpanded = true;
+                HandleCollapseExpandClick(this, null);
+            }
+        }
+
         public void HandleCollapseExpandClick(object sender, RoutedEventArgs e)
         {
             // The template's first visual child must be a StackPanel whose second child is the

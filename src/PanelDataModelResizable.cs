@@ -25,7 +25,7 @@ namespace CharTracker
         {
             // Always non-empty, so every resizable entry carries a ';' part. An unset height
             // writes "Height=0".
-            return "Height=" + this.Height.ToString();
+            return "Height=" + this.Height.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }

@@ -32,6 +32,8 @@ namespace CharTracker
             // The holder is rebuilt from SelectionList, so choices made in the old holder are lost
             // unless SetSelections ran first.
             WeaponHolder = new BasicAttackHolder(_parent.ParentDisplay, SelectionList);
+            // The panel is what marks this holder as the Basic Attacks panel's, not a card's.
+            WeaponHolder.basic_attack_panel = _panel;
 
             SelectedWeapons.Clear();
 

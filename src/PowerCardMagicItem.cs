@@ -29,11 +29,17 @@ namespace CharTracker
 
         /// <summary>
         /// Adds the loot id as a child of the base layout element. XElement.Parse throws if
-        /// ToXMLString returns text that is not well-formed XML.
+        /// ToXMLString returns text that is not well-formed XML. The card with no loot is saved
+        /// under its id ("Aloecius"), the name that the factory's special cards read back.
         /// </summary>
         public override XElement GetLayoutXml()
         {
             XElement card = base.GetLayoutXml();
+            if (null == _lootId)
+            {
+                card.Name = InternalId;
+                return card;
+            }
             string str = _lootId.ToXMLString();
             XElement lootEl = XElement.Parse(str);
             card.Add(lootEl);

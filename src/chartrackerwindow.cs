@@ -133,6 +133,8 @@ namespace CharTracker
      File.Delete(s);
     }
    }
+   // The start-up files belong to the first window only; later windows start empty.
+   app.StartupFilenames.Clear();
 
 
    // Close the splash screen if there's one up
@@ -153,7 +155,9 @@ namespace CharTracker
   // the character builder created one.
   public CharTrackerWindow(CharacterSheet newSheet) : this()
   {
-   AddNewCharSheet(newSheet, false /*newWindow*/, true /*fromBuilder*/, false /*isBlank*/);
+   // Only a sheet that the builder made carries its update callback; a sheet that this program
+   // opened in a new window stays its own, and is offered a save when it closes.
+   AddNewCharSheet(newSheet, false /*newWindow*/, null != newSheet.stored_update /*fromBuilder*/, false /*isBlank*/);
 
    // Blank character sheets can't handle powers so don't offer that functionality
    if (!newSheet.Workspace.HasRights())
@@ -604,12 +608,12 @@ namespace CharTracker
    D20Workspace workspace = csd.Workspace;
    string filename;
 
-   filename = workspace.GetTextString("name");
+   filename = workspace.GetTextString("Name");
    sfd = new System.Windows.Forms.SaveFileDialog();
    sfd.Filter = file_filter;
    sfd.FilterIndex = 1;
    sfd.RestoreDirectory = true;
-   // The suggested name comes from the character's "name" text plus the .dnd4e extension.
+   // The suggested name comes from the character's "Name" text plus the .dnd4e extension.
    sfd.FileName = filename + file_ext;
 
    // Show the dialog, if things go wrong just let the user know.
