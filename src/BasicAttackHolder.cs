@@ -193,6 +193,8 @@ namespace CharTracker
             }
             else
             { 
+                // The saved picks go, or InitBasicAttackList would pick them again.
+                _selectedWeapons.Clear();
                 InitBasicAttackList();
             }
         }

@@ -2157,6 +2157,7 @@ namespace CharTracker
             if (null == panel || null == panel.Features) {
                 NoteEditorPopup.Visibility = Visibility.Hidden;
                 curCustModel = null;
+                PopupShade.Visibility = Visibility.Collapsed;
                 return;
             }
             var holder = panel.Features;
@@ -2182,6 +2183,9 @@ namespace CharTracker
                         }
                     }
                     holder.SaveNotes();
+                    // The notes live in the workspace, so the sheet now has changes to save.
+                    MakeDirty();
+                    UpdateWorkspace(true);
                 }
             }
             NoteEditorPopup.Visibility = Visibility.Hidden;
@@ -2285,13 +2289,13 @@ namespace CharTracker
                     else {
                         var maxVal = _workspace.GetCharStat("Hit Points");
                         var curVal = _parent.ToInt(tb.Text);
-                        if (curVal == 0) {
+                        if (curVal == 0 && "0" != tb.Text.Trim()) {
                             _workspace.SetTextString(tag, tb.Text);
                         }
                         else {
                             // Hit points are stored as the difference from the maximum. Example:
-                            // maximum 40, typed 25 stores "15". When the typed text converts to 0,
-                            // it is stored as typed instead.
+                            // maximum 40, typed 25 stores "15", and typed 0 stores "40". Text that
+                            // is no number is stored as typed instead.
                             _workspace.SetTextString(tag, (maxVal - curVal).ToString());
                         }
                     }
