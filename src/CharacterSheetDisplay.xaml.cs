@@ -491,16 +491,16 @@ namespace CharTracker
         }
 
         /// <summary>
-        /// Removes every page other than power card pages when it has no panels in any column. A
-        /// page whose Columns is null or empty counts as empty. Returns how many pages were
-        /// removed.
+        /// Removes every page other than power card and journal pages when it has no panels in any
+        /// column. A page whose Columns is null or empty counts as empty. Returns how many pages
+        /// were removed.
         /// </summary>
         public int RemoveEmptyPages() {
             var removedInt = 0;
             var removeablePageLayouts = new Stack<PageLayout>();
 
             foreach (var _pl in _pageLayouts){
-                if(CharacterSheet.PageStyle.PowerCards != _pl.BaseStyle){
+                if(CharacterSheet.PageStyle.PowerCards != _pl.BaseStyle && CharacterSheet.PageStyle.Journals != _pl.BaseStyle){
                     //remove if page isn't completely empty
                     var contentCount = 0;
                     if(_pl.Columns != null && _pl.Columns.Count > 0){

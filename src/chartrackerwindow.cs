@@ -1022,6 +1022,9 @@ namespace CharTracker
      if (!string.IsNullOrEmpty(content))
      {
       CurrentDisplay.DeserializeLayout(content);
+      // As the other layout loads do: show the new pages, and keep the layout with the character.
+      CurrentDisplay.PlacePages();
+      CurrentDisplay.SaveLayoutData();
       _currentLayoutFile = ofd.FileName;
      }  
     }
