@@ -680,13 +680,13 @@ namespace CharTracker
 
             // The panel was added and laid out first so that its real ActualHeight can be measured
             // here. If the panel overflows the content area, it is moved to column 1 of a new
-            // first-style page. This happens without asking when promptUser is false, or after the
-            // user agrees.
+            // empty page, as Add Page makes one. This happens without asking when promptUser is
+            // false, or after the user agrees.
             if (ppi.allPagesZero || ppi.curShortLen + panel.ActualHeight > ppi.pageToAddTo.ContentGrid.ActualHeight){
                 if (!promptUser || _parent.ShowQuery("Place Panel Warning", "The new panel you've added does not fit cleanly into the existing pages. Click Okay to have a new page added and place the new panel on it or Cancel to prevent creating a new page but add the new panel to existing pages.")){
                     var page = _newPageLayoutAffinity == CharacterSheet.LayoutStyle.Landscape
-                                   ? CharacterSheet.PageStyle.LandscapePage1
-                                   : CharacterSheet.PageStyle.PortraitPage1;
+                                   ? CharacterSheet.PageStyle.CustomLandscape
+                                   : CharacterSheet.PageStyle.CustomPortrait;
                     var newPageLayout = AddPage(page, _newPageLayoutAffinity, true);
                     newPageLayout.Update();
                     panel.ParentPage = newPageLayout;
