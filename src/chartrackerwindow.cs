@@ -479,9 +479,9 @@ namespace CharTracker
      // Update the window menu item header to match the new character's profile.
      if (_windowMenuBuilderIndex > -1)
      {
-      // The cast guards against the index pointing at something other than a MenuItem. Assigning
+      // The sheet's own entry, which stays right when earlier entries are removed. Assigning
       // Header directly overwrites the name binding set in AddNewCharSheet.
-      MenuItem menuItem = MenuHeaderWindow.Items[_windowMenuBuilderIndex] as MenuItem;
+      MenuItem menuItem = sheetInfo.m_menu;
       if (menuItem != null)
       {
        menuItem.Header = sheetInfo.m_display.DisplayName;
