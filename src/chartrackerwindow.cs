@@ -263,6 +263,7 @@ namespace CharTracker
    MenuHeaderOptions.IsEnabled = true;
    MenuHeaderZoom.IsEnabled = true;
    MenuHeaderWindow.IsEnabled = true; // even though we have one displayed by default
+   CSMenuBar.IsEnabled = true;
 
    SetWindowSizeBasedOnDisplay();
   }
@@ -433,6 +434,7 @@ namespace CharTracker
      MenuHeaderOptions.IsEnabled = false;
      MenuHeaderZoom.IsEnabled = false;
      MenuHeaderWindow.IsEnabled = false;
+     CSMenuBar.IsEnabled = false;
     }
     else
     {
