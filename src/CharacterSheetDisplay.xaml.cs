@@ -1843,8 +1843,8 @@ namespace CharTracker
         }
         /// <summary>
         /// A short rest clears the use boxes of every power whose usage starts with "Encounter".
-        /// The extra boxes for a power with two or three uses are keyed "USAGE_&lt;name&gt;2" and
-        /// "USAGE_&lt;name&gt;3"; more than three uses are not covered. Second wind and temporary
+        /// The extra boxes for a power with two to four uses are keyed "USAGE_&lt;name&gt;2" to
+        /// "USAGE_&lt;name&gt;4", the boxes the power list shows. Second wind and temporary
         /// hit points are also reset.
         /// </summary>
         public unsafe void ApplyShortRest() {
@@ -1862,6 +1862,9 @@ namespace CharTracker
                     }
                     if (usesAllowed > 2) {
                         _workspace.SetTextString("USAGE_" + name + 3, "false");
+                    }
+                    if (usesAllowed > 3) {
+                        _workspace.SetTextString("USAGE_" + name + 4, "false");
                     }
                 }
             }
@@ -1911,6 +1914,9 @@ namespace CharTracker
                     }
                     if (usesAllowed > 2) {
                         _workspace.SetTextString("USAGE_" + name + 3, "false");
+                    }
+                    if (usesAllowed > 3) {
+                        _workspace.SetTextString("USAGE_" + name + 4, "false");
                     }
                 }
                 else if (powerType.StartsWith("Daily")) { 

@@ -84,7 +84,7 @@ namespace CharTracker
             List<PanelItemModelPower> utilityPowers = new List<PanelItemModelPower>();
 
             // Second Wind is added first so it heads the encounter list. With a null element it
-            // gets one use and no restored flags.
+            // gets one use, which is the hit point panel's second wind flag.
             if (_parent.ParentDisplay.ShowOptionalCards)
                 encounterPowers.Add(new PanelItemModelPower(ws, PowerListingTypes.Encounter, PowerListingTypes.Encounter, null, "Second Wind", false));
 
@@ -246,8 +246,11 @@ namespace CharTracker
 
         public bool IsInSpellbook { get { return _isInSpellbook; } set { UpdatePropertyValue("IsInSpellbook", ref _isInSpellbook, value); } }
 
-        private void SetUsageString(string which, bool value)
+        private unsafe void SetUsageString(string which, bool value)
         {
+            // The Second Wind row shares the hit point panel's flag, stored as the text form of bool.
+            if (null == _rulesElem && @"Second Wind" == Name) { _ws.SetTextString(@"CUR_SecWind", Convert.ToString(value)); return; }
+
             // The usage key is "USAGE_" plus the power name, plus "2" to "4" for later uses and no
             // suffix for the first. Renaming a power therefore loses its saved flags.
             string workspaceName = @"USAGE_" + Name + which;
@@ -296,8 +299,10 @@ namespace CharTracker
             else
             {
                 // Rows without an element (Second Wind and blank rows) get one use box unless they
-                // are at-will. Nothing is read from the workspace for them.
+                // are at-will. Only Second Wind reads its flag from the workspace.
                 NumUses = (PowerListingTypes.AtWill == cat ? 0 : 1);
+                if (@"Second Wind" == name)
+                    IsUsed1 = BasicUtils.GetWorkspaceStringAsBool(ws, @"CUR_SecWind");
             }
         }
     }
