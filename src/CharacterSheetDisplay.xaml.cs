@@ -384,7 +384,8 @@ namespace CharTracker
         /// <summary>
         /// A non-empty DefaultLayout setting wins when the user chose to override file layouts or
         /// when the character has no saved layout. Otherwise the saved layout is used. With
-        /// neither, the built-in portrait layout and the default flags apply.
+        /// neither, the built-in portrait layout and the default flags apply, a blank sheet keeping
+        /// its blank card page and no optional cards.
         /// </summary>
         private void SetupLayout() {
             //Populate what we can before we deserialize
@@ -417,9 +418,9 @@ namespace CharTracker
                 _showJournalPages = false;
                 _showPowerCardPages = true;
                 _showBasicAttackPowerCards = false;
-                _showBlankPowerCardPage = false;
+                _showBlankPowerCardPage = IsBlankSheet;
                 _personalizedData = true;
-                _showOptionalCards = true;
+                _showOptionalCards = !IsBlankSheet;
                 _showAllWeaponsForCards = false;
                 _showPageNumbers = true;
                 _showFlavorText = false;
@@ -472,6 +473,7 @@ namespace CharTracker
             // once at the end.
             var newPageLayout = new PageLayout(style, layout, _zoomLevel, this);
             newPageLayout.IsBlankPage = blank;
+            if (CharacterSheet.PageStyle.PowerCards == style) newPageLayout.IsDisplayed = _showPowerCardPages;
 
             if(positionAt < 0){
                 _pageLayouts.Add(newPageLayout);
