@@ -1291,7 +1291,8 @@ namespace CharTracker
 
   private void PowerCardLayout_Click(object sender, RoutedEventArgs e)
   {
-   CurrentDisplay.TogglePowerCardLayout();
+   // Only the unchecked item of the pair switches the layout.
+   if (!((MenuItem)sender).IsChecked) CurrentDisplay.TogglePowerCardLayout();
    MenuPowerCardLayoutPortrait.IsChecked = (CharacterSheet.LayoutStyle.Portrait == CurrentDisplay.NewPowerLayoutAffinity);
    MenuPowerCardLayoutLandscape.IsChecked = (CharacterSheet.LayoutStyle.Landscape == CurrentDisplay.NewPowerLayoutAffinity);
    ClearClicks();
