@@ -1484,7 +1484,7 @@ namespace CharTracker
 			{
 				if (temp.IsUserEdit(workspace))
 				{
-					keepExamining = temp.Remove(workspace); // Restart the examination from the top if one was removed
+					keepExamining |= temp.Remove(workspace); // Restart the examination from the top if one was removed
 				}
 				else if (!temp.IsLegalChoice(workspace))
 				{
