@@ -188,7 +188,7 @@ namespace CharTracker {
             }
             set {
                 _classBlock = value;
-                OnPropertyChanged("Class");
+                OnPropertyChanged("ClassBlock");
             }
         }
 
