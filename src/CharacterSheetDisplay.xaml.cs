@@ -941,8 +941,6 @@ namespace CharTracker
 
         public void RestoreHiddenCards() {
             foreach (var pc in PowerCardList) {
-                // Cards that a Show ... option hides stay hidden, as the normal item cards do.
-                if ((pc.IsSpecialCard && !_showOptionalCards) || (pc.IsBasicAttack && !_showBasicAttackPowerCards)) continue;
                 pc.Show();
             }
             UpdatePowerCardList();

@@ -460,6 +460,8 @@ namespace CharTracker
         }
         public virtual void Show()
         {
+            // A card that a Show ... option hides stays hidden, as the normal item cards do.
+            if ((IsSpecialCard && !_parent.ShowOptionalCards) || (IsBasicAttack && !_parent.ShowBasicAttackPowerCards)) return;
             this.Visibility = Visibility.Visible;
         }
         public abstract PowerCard Clone();
