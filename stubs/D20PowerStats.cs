@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using AlviVik.XAMLUtilities;
 
 namespace D20RulesEngine
 {
@@ -35,7 +36,6 @@ namespace D20RulesEngine
     public unsafe partial class D20Workspace
     {
         static bool Word(string text, string word) => Regex.IsMatch(text ?? "", @"\b" + word + @"\b", RegexOptions.IgnoreCase);
-        static string Signed(int v) => v < 0 ? v.ToString(Inv) : "+" + v.ToString(Inv);
         static KeyValuePair<string, int> Part(string name, int value) => new KeyValuePair<string, int>(name, value);
         static string AttackLine(Elem p) => p["Attack"] != "" ? p["Attack"] : p["Primary Attack"];
         static bool IsAttack(Elem p) => IsType(p, "Power") && AttackLine(p) != "";
@@ -123,7 +123,7 @@ namespace D20RulesEngine
             if (enh != 0) s.Att.Add(Part("Enhancement", enh));
             StatParts(s.Att, cond, "Attack Rolls", mode);
             s.attack = s.Att.Sum(a => a.Value);
-            s.hit_components = string.Join("\n", s.Att.Select(a => a.Key + ": " + Signed(a.Value)));
+            s.hit_components = string.Join("\n", s.Att.Select(a => a.Key + ": " + GeneralHelpers.BonusFormat(a.Value)));
 
             // Damage: the dice and ability modifiers named in the Hit line before its first "damage".
             string hit = p["Hit"];
@@ -136,8 +136,8 @@ namespace D20RulesEngine
                 if (enh != 0) s.Dmg.Add(Part("Enhancement", enh));
                 StatParts(s.Dmg, cond, "Damage Rolls", mode);
                 int sum = s.Dmg.Sum(d => d.Value);
-                s.damage = dice + (sum == 0 ? "" : Signed(sum));
-                s.dmg_components = string.Join("\n", new[] { "Dice: " + dice }.Concat(s.Dmg.Select(d => d.Key + ": " + Signed(d.Value))));
+                s.damage = dice + (sum == 0 ? "" : GeneralHelpers.BonusFormat(sum));
+                s.dmg_components = string.Join("\n", new[] { "Dice: " + dice }.Concat(s.Dmg.Select(d => d.Key + ": " + GeneralHelpers.BonusFormat(d.Value))));
             }
             s.conditions = string.Join("\n", cond);
 
@@ -146,7 +146,7 @@ namespace D20RulesEngine
             {
                 int hp = GetCharStat("Hit Points"), bonus = GetCharStat("Healing Surge Value");
                 s.healing = "Healing: " + (hp / 4 + bonus) + " hit points";
-                s.healing_components = "Surge value (a quarter of " + hp + " hit points): " + hp / 4 + (bonus == 0 ? "" : "\nHealing Surge Value: " + Signed(bonus));
+                s.healing_components = "Surge value (a quarter of " + hp + " hit points): " + hp / 4 + (bonus == 0 ? "" : "\nHealing Surge Value: " + GeneralHelpers.BonusFormat(bonus));
             }
             return s;
         }
@@ -160,7 +160,7 @@ namespace D20RulesEngine
                 {
                     if (Applies(a)) parts.Add(Part(a.Type != "" ? a.Type : "Untyped", Eval(a.Value, 0)));
                     else if (a.Condition != "" && SourcePresent(a))
-                        cond.Add(Signed(Eval(a.Value, 0)) + (a.Type != "" ? " " + a.Type.ToLowerInvariant() + " bonus" : "") + " to " + st.ToLowerInvariant() + " " + a.Condition);
+                        cond.Add(GeneralHelpers.BonusFormat(Eval(a.Value, 0)) + (a.Type != "" ? " " + a.Type.ToLowerInvariant() + " bonus" : "") + " to " + st.ToLowerInvariant() + " " + a.Condition);
                 }
         }
 

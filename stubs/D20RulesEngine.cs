@@ -100,10 +100,11 @@ namespace D20RulesEngine
         }
         internal T Get<T>(void* p) where T : Entry { Entry e; return p != null && handles.TryGetValue((IntPtr)p, out e) ? e as T : null; }
         // The entry after prev (null: the first) that passes ok; null past the end or for an unknown prev.
-        T Next<T>(List<T> list, void* prev, Func<T, bool> ok) where T : Entry
+        T Next<T>(List<T> list, void* prev, Func<T, bool> ok) where T : Entry => Next(list, prev != null, Get<T>(prev), ok);
+        static T Next<T>(List<T> list, bool started, T prev, Func<T, bool> ok) where T : Entry
         {
             int i = 0;
-            if (prev != null) { i = list.IndexOf(Get<T>(prev)) + 1; if (i == 0) return null; }
+            if (started) { i = list.IndexOf(prev) + 1; if (i == 0) return null; }
             for (; i < list.Count; i++) if (ok == null || ok(list[i])) return list[i];
             return null;
         }
@@ -415,14 +416,8 @@ namespace D20RulesEngine
         public M_D20Choice IterateCharChoices(M_D20Choice prev, D20Type* type) => type != null && Get<TypeEntry>(type) == null ? null : NextChoice(prev, Get<TypeEntry>(type));
         M_D20Choice NextChoice(M_D20Choice prev, TypeEntry type)
         {
-            int i = prev == null ? 0 : charEls.IndexOf(prev.El) + 1;
-            if (prev != null && i == 0) return null;
-            for (; i < charEls.Count; i++)
-            {
-                CharEl c = charEls[i];
-                if (c.Choice != null && (type == null || NoCase.Equals(c.Choice, type.Name))) return c.Handle ?? (c.Handle = new M_D20Choice(this, c));
-            }
-            return null;
+            CharEl c = Next(charEls, prev != null, prev?.El, x => x.Choice != null && (type == null || NoCase.Equals(x.Choice, type.Name)));
+            return c == null ? null : c.Handle ?? (c.Handle = new M_D20Choice(this, c));
         }
         // A choice is legal when nothing is chosen, or an element of its type whose "Level" the character has reached.
         internal bool IsLegal(CharEl c) => c.Elem == null || (IsType(c.Elem, c.Choice) && Number(c.Elem["Level"]) <= Level());
