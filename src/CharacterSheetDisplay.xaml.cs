@@ -1208,7 +1208,8 @@ namespace CharTracker
             var itemsToRemove = new List<int>();
             var j = 0;
             foreach (var pc in PowerCardList) {
-                if (!pc.IsSpecialCard && !foundCards.Contains(pc.InternalId)) {
+                // The hidden Aloecius card has no workspace entry, and is kept as well.
+                if (!pc.IsSpecialCard && !foundCards.Contains(pc.InternalId) && "Aloecius" != pc.InternalId) {
                     itemsToRemove.Add(j);
                 }
                 j++;
@@ -1394,7 +1395,8 @@ namespace CharTracker
             _showPowerCardPages = !_showPowerCardPages;
             foreach (var pl in _pageLayouts) {
                 if (CharacterSheet.PageStyle.PowerCards == pl.BaseStyle) {
-                    pl.IsDisplayed = _showPowerCardPages;
+                    // A blank page shows only while Show Blank Power Cards is on as well.
+                    pl.IsDisplayed = _showPowerCardPages && (!pl.IsBlankPage || _showBlankPowerCardPage);
                 }
             }
             PlacePages();
@@ -1403,8 +1405,8 @@ namespace CharTracker
 
         /// <summary>
         /// With doUpdate false, only the flag changes and no page is touched. An existing blank
-        /// page is only shown or hidden; when there is none, UpdatePowerCardPages creates it if the
-        /// flag is now on.
+        /// page is only shown or hidden, and shows only while Show Power Cards is on too; when
+        /// there is none, UpdatePowerCardPages creates it if the flag is now on.
         /// </summary>
         public void ToggleBlankPowerCardPage(bool doUpdate) {
             _showBlankPowerCardPage = !_showBlankPowerCardPage;
@@ -1413,7 +1415,7 @@ namespace CharTracker
             var updated = false;
             foreach (var pl in _pageLayouts) {
                 if (CharacterSheet.PageStyle.PowerCards == pl.BaseStyle && pl.IsBlankPage) {
-                    pl.IsDisplayed = _showBlankPowerCardPage;
+                    pl.IsDisplayed = _showBlankPowerCardPage && _showPowerCardPages;
                     updated = true;
                     PlacePages();
                     break;
@@ -1563,7 +1565,8 @@ namespace CharTracker
 
         /// <summary>
         /// Clears all pages, including notes, journal and card pages. It then starts again with the
-        /// two first pages of the chosen style, and an unknown style falls back to portrait.
+        /// two first pages of the chosen style, and an unknown style falls back to portrait. The
+        /// Notes page is added again while ShowNotesPage is on.
         /// Companion and familiar panels are added without prompting when the character has one.
         /// </summary>
         public unsafe void ResetLayout(CharacterSheet.LayoutStyle layout){
@@ -1586,6 +1589,8 @@ namespace CharTracker
                     _newPowerLayoutAffinity = CharacterSheet.LayoutStyle.Portrait;
                     break;
             }
+            // The Notes page comes back when its flag is on, as in DeserializeLayout.
+            ShowNotesPage = _showNotesPage;
 
             CreatePowerCardList();
             Update(false);
@@ -1909,7 +1914,8 @@ namespace CharTracker
                 if ("Utility" != powerType) {
                     powerType = _workspace.RulesElementField(rulesPower, "Power Usage");
                } 
-                if (powerType.StartsWith("Encounter")) {
+                // Every use box of every power with uses is cleared.
+                if (powerType.StartsWith("Encounter") || powerType.StartsWith("Daily") || powerType.StartsWith("Utility")) {
                     _workspace.SetTextString("USAGE_" + name, "false");
                     if (usesAllowed > 1) {
                         _workspace.SetTextString("USAGE_" + name + 2, "false");
@@ -1920,12 +1926,6 @@ namespace CharTracker
                     if (usesAllowed > 3) {
                         _workspace.SetTextString("USAGE_" + name + 4, "false");
                     }
-                }
-                else if (powerType.StartsWith("Daily")) { 
-                    _workspace.SetTextString("USAGE_" + name, "false");
-                }
-                else if (powerType.StartsWith("Utility")) {
-                    _workspace.SetTextString("USAGE_" + name, "false");
                 }
             }
 
@@ -2562,9 +2562,13 @@ namespace CharTracker
 
             var border = _curMouseGrid.Children[1] as Border;
             if (border==null) return;
+            _curViewSize.X = border.ActualWidth;
+            _curViewSize.Y = border.ActualHeight;
 
             var img = border.Child as Image;
             if (img == null) return;
+            _curImageSize.X = img.ActualWidth;
+            _curImageSize.Y = img.ActualHeight;
 
             var imgsrc = img.Source as BitmapSource;
             if (imgsrc == null) return;
@@ -2734,8 +2738,8 @@ namespace CharTracker
             }
             var scale = model.ScaleFactor;
 
-            // _curImageSize and _curViewSize are the sizes captured on the last mouse-down, so
-            // wheel zoom before any drag clamps against whatever was captured earlier.
+            // _curImageSize and _curViewSize are the sizes captured by the last rescale or
+            // mouse-down.
             double scaledWidth = _curImageSize.X * scale;
             double scaledHeight = _curImageSize.Y * scale;
 

@@ -632,6 +632,12 @@ namespace CharTracker
                 this.Margin = new Thickness(0);
                 model.IsExpanded = true;
             }
+
+            // A click from the menu is saved; the restore from OnApplyTemplate passes no event.
+            if (e != null)
+            {
+                m_parent.ParentDisplay.SaveLayoutData();
+            }
         }
 
         /// <summary>

@@ -267,7 +267,7 @@ namespace CharTracker
                         string width = columnLayout[0];
 
                         // Set it
-                        SheetGrid.ColumnDefinitions[(i - 1)].Width = (GridLength)new GridLengthConverter().ConvertFromString(width);
+                        SheetGrid.ColumnDefinitions[(i - 1)].Width = (GridLength)new GridLengthConverter().ConvertFromInvariantString(width);
                     }
 
                     // Set panels (first element is the size of the column, so skip it)
@@ -548,6 +548,8 @@ namespace CharTracker
                 binding.Source = this.ParentDisplay;
                 // Enabled only while the parent display allows column resizing.
                 splitter.SetBinding(UIElement.IsEnabledProperty, binding);
+                // A finished drag changes the column widths, so the layout is saved.
+                splitter.DragCompleted += (s, e) => this.ParentDisplay.SaveLayoutData();
 
                 SheetGrid.Children.Add(splitter);
 
@@ -589,8 +591,8 @@ namespace CharTracker
                 // Get width
                 if (i >= 1)
                 {
-                    // GridLength.ToString yields "*", "2*", "Auto" or a pixel number, and
-                    // GridLengthConverter reads each of them back.
+                    // GridLength.ToString yields "*", "2*", "Auto" or a pixel number in the invariant
+                    // culture, and ApplyLayout reads each of them back invariantly.
                     deserialized[i].Add(SheetGrid.ColumnDefinitions[(i - 1)].Width.ToString());
                 }
                 else

@@ -560,6 +560,7 @@ namespace CharTracker {
             CustomAdditionalEffects = string.Empty;
             ShowOriginalAdditionalEffects = true;
             Update();
+            _parent.SaveLayoutData();
         }
 
         #endregion

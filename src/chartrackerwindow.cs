@@ -96,6 +96,10 @@ namespace CharTracker
   /// -1 means no entry in the Window menu came from the builder.
   /// </summary>
   private int _windowMenuBuilderIndex = -1;
+  /// <summary>
+  /// True while SetFlavorTextState writes the toolbar combo, so that the write raises nothing.
+  /// </summary>
+  private bool _settingFlavorState;
 
 
   public static readonly DependencyProperty CurrentDisplayProperty = DependencyProperty
@@ -309,6 +313,7 @@ namespace CharTracker
   {
    // Mapping shared with the toolbar combo: hidden gives index 0, flavor text in the body gives 1,
    // and flavor text replacing effects gives 2.
+   _settingFlavorState = true;
    if (!CurrentDisplay.ShowFlavorText)
    {
     MenuHideFlavorText.IsChecked = true;
@@ -323,6 +328,7 @@ namespace CharTracker
     MenuFlavorTextBelow.IsChecked = CurrentDisplay.ReplacesAdditionalEffects;
     FlavorState.SelectedIndex = CurrentDisplay.ReplacesAdditionalEffects ? 2 : 1;
    }
+   _settingFlavorState = false;
   }
 
   public void UpdateMenuStates()
@@ -838,6 +844,12 @@ namespace CharTracker
    Properties.Settings.Default.WindowPlacement = wp;
   }
 
+  private void Print_CanExecute(object sender, CanExecuteRoutedEventArgs e)
+  {
+   // Printing needs an open sheet, as the menus and toolbar do.
+   e.CanExecute = CurrentDisplay != null;
+  }
+
   private void Print_Executed(object sender, ExecutedRoutedEventArgs e)
   {
    // Only displayed pages are printed, and their count becomes the upper bound of the page range.
@@ -1291,8 +1303,9 @@ namespace CharTracker
 
   private void PowerCardLayout_Click(object sender, RoutedEventArgs e)
   {
-   // Only the unchecked item of the pair switches the layout.
-   if (!((MenuItem)sender).IsChecked) CurrentDisplay.TogglePowerCardLayout();
+   // The layout switches only when the clicked item's layout is not the current one.
+   CharacterSheet.LayoutStyle clicked = sender == MenuPowerCardLayoutPortrait ? CharacterSheet.LayoutStyle.Portrait : CharacterSheet.LayoutStyle.Landscape;
+   if (clicked != CurrentDisplay.NewPowerLayoutAffinity) CurrentDisplay.TogglePowerCardLayout();
    MenuPowerCardLayoutPortrait.IsChecked = (CharacterSheet.LayoutStyle.Portrait == CurrentDisplay.NewPowerLayoutAffinity);
    MenuPowerCardLayoutLandscape.IsChecked = (CharacterSheet.LayoutStyle.Landscape == CurrentDisplay.NewPowerLayoutAffinity);
    ClearClicks();
@@ -1412,11 +1425,15 @@ namespace CharTracker
   /// <summary>
   /// Index 0 calls FlavorTextHide, not FlavorTextHide_Click, because the menu handler toggles while
   /// the combo must always hide. SetFlavorTextState writes SelectedIndex back with the same 0/1/2
-  /// mapping, so setting an unchanged index raises no further event. An index of -1 (no selection)
-  /// does nothing.
+  /// mapping, and that write raises nothing. An index of -1 (no selection) does nothing.
   /// </summary>
   private void FlavorState_Changed(object sender, SelectionChangedEventArgs e)
   {
+   if (_settingFlavorState)
+   {
+    return;
+   }
+
    switch (FlavorState.SelectedIndex)
    {
     default: break;
