@@ -64,16 +64,19 @@ namespace D20RulesEngine
             return fits && Mode(w, p, 0) != null;
         }
         IEnumerable<Elem> CharPowers() => charEls.Where(c => IsType(c.Elem, "Power")).Select(c => c.Elem);
-        // The character's basic attack for the weapon (null: unarmed), melee or ranged as flags and weapon ask.
+        // The character's basic attack for the weapon (null: unarmed), melee or ranged as the flags ask, else
+        // as the weapon is. With a preference and no basic attack of that way, there is none; without one,
+        // any basic attack that fits the weapon.
         Elem DefaultPowerFor(Loot w, uint flags)
         {
-            bool range = (flags & PREFER_RANGE) != 0 || (w != null && RangedWeapon(w));
+            bool prefer = (flags & (PREFER_MELEE | PREFER_RANGE)) != 0;
+            bool range = (flags & PREFER_RANGE) != 0 || (!prefer && w != null && RangedWeapon(w));
             Elem first = null;
             foreach (Elem p in CharPowers())
             {
                 if (p.Name.IndexOf("Basic Attack", StringComparison.Ordinal) < 0 || !(w == null ? IsAttack(p) && Mode(null, p, flags) != null : ValidCombo(w, p))) continue;
                 if (Word(p["Attack Type"], range ? "Ranged" : "Melee")) return p;
-                if (first == null) first = p;
+                if (first == null && !prefer) first = p;
             }
             return first;
         }

@@ -217,6 +217,9 @@ namespace D20RulesEngine
             e.Uses = x.Attribute("uses") == null ? DefaultUses(e) : Int(x, "uses", 0);
             foreach (XElement f in x.Elements("field")) (Bool(f, "added") ? e.Added : e.Specifics).Add(new Field { Name = Req(f, "name"), Value = f.Value, Hidden = Bool(f, "hidden") });
             foreach (XElement t in x.Elements("text")) e.Texts.Add(new KeyValuePair<string, string>(Req(t, "name"), t.Value));
+            // IterateAddedFields walks the added fields by name, so each name is used once.
+            string twice = e.Added.GroupBy(f => f.Name).Where(g => g.Count() > 1).Select(g => g.Key).FirstOrDefault();
+            if (twice != null) throw new FormatException("the rules element '" + e.Id + "' has two added fields named '" + twice + "'");
             if (byId.ContainsKey(e.Id)) throw new FormatException("two rules elements have the id '" + e.Id + "'");
             elems.Add(e);
             byId[e.Id] = e;
@@ -359,6 +362,8 @@ namespace D20RulesEngine
         public int StatAddValue(D20StatAdd* statAdd) { Add a = Get<Add>(statAdd); return a == null ? 0 : Eval(a.Value, 0); }
         // The condition under which a conditional add applies ("" for an unconditional add).
         internal string StatAddCondition(D20StatAdd* add) { Add a = Get<Add>(add); return a == null ? "" : a.Condition; }
+        // True when the add's source (if any) is held or equipped.
+        internal bool StatAddSourcePresent(D20StatAdd* add) { Add a = Get<Add>(add); return a != null && SourcePresent(a); }
         #endregion
 
         #region ability scores and levels

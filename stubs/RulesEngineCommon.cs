@@ -246,7 +246,8 @@ namespace RulesEngineCommon
             for (D20StatAdd* add = null; null != (add = ws.IterateStatAdds(add, stat));)
             {
                 string condition = ws.StatAddCondition(add);
-                if (string.IsNullOrEmpty(condition)) continue;
+                // Like an unconditional add, a conditional one counts only while its source is held or equipped.
+                if (string.IsNullOrEmpty(condition) || !ws.StatAddSourcePresent(add)) continue;
                 string part = GeneralHelpers.BonusFormat(ws.StatAddValue(add)) + " " + condition.Trim();
                 CharElement* source = withSource ? ws.StatAddSource(add) : null;
                 if (source != null) part += " (" + ws.RulesElementName(source) + ")";
