@@ -595,6 +595,7 @@ namespace CharTracker
                      
                     setsEqual &= (selectionItem.Selected == basic);
 
+                    selectionItem.Owner = this;
                     // weapon is null here, since the loop above only ends when IterateWeapons
                     // returns null.
                     selectionItem.Weapon = weapon;
@@ -680,6 +681,7 @@ namespace CharTracker
                     selectionItem.Selected = false;
                 }
 
+                selectionItem.Owner = this;
                 selectionItem.Weapon = null;
                 selectionItem.Power = null;
                 // Stats stays null, so every bonus part property of an empty slot reads null.

@@ -53,6 +53,11 @@ namespace CharTracker
             }
             else
             {
+                // Saved names mark a custom choice, as in SetLayoutXml.
+                if (_selectedWeapons.Count > 0)
+                {
+                    SetIsCustomized();
+                }
                 InitWeaponsFromPower();
             }
         }

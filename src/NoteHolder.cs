@@ -177,6 +177,10 @@ namespace CharTracker
                     // upgraded in place.
                     if (em != parentName && Notes.ContainsKey(parentName))
                     {
+                        // Children are shown one level deep, so a grandchild goes under the
+                        // top-level note.
+                        if (_relationType[parentName] == NoteRelation.Child)
+                            parentName = _relationKeys[parentName];
                         // Keys must be unique per character, because Dictionary.Add throws on a
                         // repeated key.
                         _relationKeys.Add(key, parentName);
@@ -214,11 +218,14 @@ namespace CharTracker
             {
                 string name = "USER_NOTE_" + key;
                 // An empty note is saved as "EMPTY_STRING" so that on load it is not mistaken for
-                // an unset note that falls back to the default. A note is written only when it
-                // differs from both the default and the stored value.
+                // an unset note that falls back to the default. A note equal to the default is
+                // stored as unset, so a reverted note loads the default again. A note is written
+                // only when it differs from the stored value.
                 string currentNote = (em == Notes[key]) ? "EMPTY_STRING" : Notes[key];
-                // Only save the note if it deviates from the defaults
-                if (currentNote != Defaults[key] && _ws.GetTextString(name) != currentNote)
+                // Only keep the note if it deviates from the defaults
+                if (currentNote == Defaults[key])
+                    currentNote = em;
+                if (_ws.GetTextString(name) != currentNote)
                 {
                     _ws.SetTextString(name, currentNote);
                 }
@@ -243,7 +250,7 @@ namespace CharTracker
         /// </summary>
         public void RevertAllNotesToDefault()
         {
-            foreach (string key in Notes.Keys)
+            foreach (string key in Notes.Keys.ToList())
             {
                 RevertNoteToDefault(key);
             }

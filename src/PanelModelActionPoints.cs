@@ -53,9 +53,7 @@ namespace CharTracker
 
             protected set
             {
-                // This goes to the field directly, unlike CurrentActionPoints, which goes through
-                // UpdatePropertyValue.
-                _additionalEffects = value;
+                UpdatePropertyValue("AdditionalEffects", ref _additionalEffects, value);
             }
         }
 

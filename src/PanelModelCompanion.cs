@@ -206,7 +206,7 @@ namespace CharTracker
                     RulesElement *temp = workspace.FindRulesElement(skillsArr[i].Trim(), workspace.StockTypeSkill());
                     if (null != temp) // Only add skills we actually found.
                     {
-                        if (i > 0) concatSkills += ", "; // Don't add the comma for the first.
+                        if (concatSkills.Length > 0) concatSkills += ", "; // Don't add the comma for the first.
                         concatSkills += workspace.RulesElementName(temp);
                     }
                 }

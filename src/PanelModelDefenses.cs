@@ -341,6 +341,9 @@ namespace CharTracker
             int montotal = score - basescore;
             int abilityBonus = 0;
             int miscBonus2 = 0;
+            // A class or feat bonus that is no longer found is cleared, not kept from the last update.
+            ClassBonus = null;
+            FeatBonus = null;
 
             for (uint j = ws.CharStatBonusCount(Name), k = 0; k < j; k++)
             {

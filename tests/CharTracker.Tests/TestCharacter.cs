@@ -1,4 +1,6 @@
 using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using D20RulesEngine;
 using Xunit;
 
@@ -15,11 +17,14 @@ namespace CharTracker.Tests
   <element id='FLAME' name='Flaming Weapon +1' type='Magic Item'><field name='Enhancement'>+1</field></element>
   <element id='ARROWS' name='Arrows' type='Gear'><field name='Count'>20</field></element>
   <element id='MBA' name='Melee Basic Attack' type='Power'><field name='Keywords'>Weapon</field><field name='Attack Type'>Melee weapon</field><field name='Attack'>Strength vs. AC</field><field name='Hit'>1[W] + Strength modifier damage.</field></element>
+  <element id='ALERT' name='Alertness' type='Feat'><field name='Short Description'>Not surprised</field></element>
   <has ref='MBA' />
+  <has ref='ALERT' />
   <loot base='SWORD' enchant='FLAME' count='1' equip='1' />
   <loot base='ARROWS' count='2' equip='0' />
   <stat name='Attack Rolls'><add value='1' type='Feat' /><add value='2' type='Racial' /></stat>
   <stat name='Damage Rolls'><add value='2' type='Racial' /></stat>
+  <stat name='Action Points'><add value='1' condition='when you spend one' source='ALERT' /></stat>
 </D20Character>";
 
         public static D20Workspace Load()
@@ -30,6 +35,17 @@ namespace CharTracker.Tests
             Assert.True(ws.Load(file), ws.Error());
             File.Delete(file);
             return ws;
+        }
+
+        /// <summary>
+        /// The character's sheet as a panel model's builder, made without its constructor, which
+        /// needs the window list.
+        /// </summary>
+        public static CharacterSheet Sheet(D20Workspace ws)
+        {
+            CharacterSheet sheet = (CharacterSheet)RuntimeHelpers.GetUninitializedObject(typeof(CharacterSheet));
+            typeof(CharacterSheet).GetField("m_workspace", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(sheet, ws);
+            return sheet;
         }
     }
 }
