@@ -47,6 +47,7 @@ namespace CharTracker
                 }
                 catch 
                 {
+                    _bmimage = null;
                     return null;
                 }
             }

@@ -209,7 +209,7 @@ namespace CharTracker
                 return text.Replace("\t", "    ");
             }
 
-            int endIndex = text.IndexOf("</table>");
+            int endIndex = text.IndexOf("</table>", startIndex);
             if (endIndex == -1)
             {
                 // no close table element

@@ -1308,6 +1308,8 @@ namespace CharTracker
             var pageCounter = 0;
             foreach (var pl in _pageLayouts) {
                 if (CharacterSheet.PageStyle.PowerCards == pl.BaseStyle && !pl.IsBlankPage) {
+                    // The page keeps the cards it was dealt last time, so they are dealt anew.
+                    pl.PowerCards.Clear();
                     for (var j = 0; j < pl.MaxNumCards; j++) {
                         // Hidden cards stay in PowerCardList but are skipped here, so they take no
                         // slot on any page. A page may get fewer than MaxNumCards once the list
@@ -1986,6 +1988,7 @@ namespace CharTracker
         private void UpdateJournalPages() {
             // AddPage and RemovePage save by default; suppressing the save here keeps journal
             // changes, whose pages are not serialized anyway, from rewriting the layout.
+            var wasSaveDisabled = layoutSaveDisable;
             layoutSaveDisable = true;
             try {
                 var oldJournalPages = _pageLayouts.Where(pl => pl.BaseStyle == CharacterSheet.PageStyle.Journals).ToList();
@@ -2018,9 +2021,9 @@ namespace CharTracker
                 }
             }
             finally {
-                // Restored in finally so that an exception cannot leave layout saving switched
-                // off.
-                this.layoutSaveDisable = false;
+                // The caller's state is restored in finally, so that a rebuild that suppresses
+                // saves keeps them suppressed and an exception cannot leave saving switched off.
+                this.layoutSaveDisable = wasSaveDisabled;
             }
         }
         #endregion
@@ -2212,24 +2215,27 @@ namespace CharTracker
        private void SelectFontSize_Click(object sender, RoutedEventArgs e) {
             if (Keyboard.IsKeyDown(Key.LeftCtrl)) {
                 if(sender.GetType() == typeof(Label) || sender.GetType() == typeof(TextBlock)) {
-                    var snd = sender as Control;
-                    if (snd.FontSize > 4) {
-                        snd.FontSize--;
+                    // A TextBlock is no Control, but both share Control's font size property.
+                    var snd = sender as FrameworkElement;
+                    var size = (double)snd.GetValue(Control.FontSizeProperty);
+                    if (size > 4) {
+                        snd.SetValue(Control.FontSizeProperty, size - 1);
                     }
                     else {
-                        snd.FontSize = 12;
+                        snd.SetValue(Control.FontSizeProperty, 12.0);
                     }
                     snd.UpdateLayout();
                 }
             }
             else if (Keyboard.IsKeyDown(Key.LeftAlt)) {
                 if (sender.GetType() == typeof(Label) || sender.GetType() == typeof(TextBlock)) {
-                    var snd = sender as Control;
-                    if (snd.FontSize < 12) {
-                        snd.FontSize++;
+                    var snd = sender as FrameworkElement;
+                    var size = (double)snd.GetValue(Control.FontSizeProperty);
+                    if (size < 12) {
+                        snd.SetValue(Control.FontSizeProperty, size + 1);
                     }
                     else {
-                        snd.FontSize = 4;
+                        snd.SetValue(Control.FontSizeProperty, 4.0);
                     }
                     snd.UpdateLayout();
                 }

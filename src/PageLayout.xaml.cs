@@ -90,8 +90,7 @@ namespace CharTracker
             set
             {
                 _powerCards = value;
-                // PlaceCards empties the assigned list once the cards are placed, so the caller's
-                // list does not keep its cards.
+                // The page keeps the assigned list as its cards, so a later Update places them again.
                 PlaceCards();
             }
         }
@@ -464,9 +463,6 @@ namespace CharTracker
                     powerCard.Update();
                 }
             }
-
-            // The cards stay in CardGrid; only the list is emptied.
-            _powerCards.Clear();
         }
         #endregion
 
@@ -576,7 +572,7 @@ namespace CharTracker
 
         public int GetZoomLevel()
         {
-            return (int)(SheetTransform.ScaleX * 100);
+            return (int)Math.Round(SheetTransform.ScaleX * 100);
         }
 
         public List<string>[] GetCurrentLayout()

@@ -25,7 +25,7 @@ namespace CharTracker
             p = fe.DataContext as PanelDataModelBase;  
             if (p != null)
             {
-                if (p.ParentPanel != null)
+                if (p.ParentPage != null)
                 {
                     if (p.ParentPage.ParentDisplay != null)
                         return p.ParentPage.ParentDisplay;
@@ -38,7 +38,7 @@ namespace CharTracker
             p = (o != null) ? o.Owner as PanelDataModelBase : null;
             if (p != null)
             {
-                if (p.ParentPanel != null)
+                if (p.ParentPage != null)
                 {
                     if (p.ParentPage.ParentDisplay != null)
                         return p.ParentPage.ParentDisplay;
