@@ -86,8 +86,9 @@ namespace CharTracker
                     {
                         var pos = 0;
                         // "Melee: +1 to hit" becomes a bold "Melee: " followed by "+1 to hit.".
-                        // Text with no colon is shown whole, without a label.
-                        var str = item.Split(':');
+                        // Text with no colon is shown whole, without a label. Only the first colon
+                        // ends the label, so the effect keeps any later ones.
+                        var str = item.Split(new[] { ':' }, 2);
                         if (str.Length > 1)
                         {
                             ++pos;

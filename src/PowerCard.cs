@@ -612,10 +612,11 @@ namespace CharTracker
         }
         /// <summary>
         /// When a block is passed in, fields are appended to it. This is how a movement technique
-        /// shares its parent's block.
+        /// shares its parent's block, which already shows the card's flavor text.
         /// </summary>
         protected unsafe ScalingTextBlock BuildSpecifics(ScalingTextBlock result, D20RulesEngine.RulesElement *elem, IEnumerable<string> excludes, string start)
         {
+            bool shared = result != null;
             if (result == null)
             {
                 result = CSScalingTextBlock();
@@ -633,7 +634,7 @@ namespace CharTracker
 
             // Flavor text goes at the top of the details only when the parent shows flavor text
             // and does not use it to replace additional effects.
-            if (_parent.ShowFlavorText && !_parent.ReplacesAdditionalEffects)
+            if (!shared && _parent.ShowFlavorText && !_parent.ReplacesAdditionalEffects)
             {
                 AddFlavorText(result.TextBlock);
                 result.TextBlock.Inlines.Add(new LineBreak());

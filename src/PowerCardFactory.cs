@@ -127,6 +127,7 @@ namespace CharTracker
             if (powType != "Utility") powType = parent.Workspace.RulesElementField(power, "Power Usage");
             if (powType == "Encounter (Special)") powType = "Encounter";
             if (powType == "Daily (Special)") powType = "Daily";
+            if (String.Empty == powType) powType = "Utility";
 
             if (powType != "Utility")
                 return new PowerCardBasic(parent, power, powType, true);
@@ -219,12 +220,13 @@ namespace CharTracker
         public static unsafe PowerCard GenerateBlankCard(CharacterSheetDisplay parent, string cardType)
         {
             // The three basic types share PowerCardBasic, and the type string is passed through.
-            // PowerTypes[3] is "Utility". Any other unmatched type returns null.
+            // PowerTypes[3] is "Utility" and PowerTypes[7] is "Magic Item". Any other unmatched
+            // type returns null.
             if (PowerTypesBasic.Contains(cardType))
                 return new PowerCardBasic(parent, null, cardType, false);
             else if (PowerTypes[3] == cardType)
                 return new PowerCardUtility(parent, null, cardType, false);
-            else if (PowerTypes[4] == cardType)
+            else if (PowerTypes[7] == cardType)
                 return new PowerCardMagicItem(parent, null, cardType);
             
             return null;

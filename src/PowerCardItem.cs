@@ -416,12 +416,12 @@ namespace CharTracker {
                             string s = _workspace.RulesElementField(re, "Full Text");
                             if (!string.IsNullOrEmpty(s)) {
                                 // The start is 13 characters past the index of "Properties:", an
-                                // 11-character label plus two more. The length ends one character
-                                // before "Group:", so text is taken only when "Group:" comes after
-                                // the start.
+                                // 11-character label plus two more, so a missing label gives 12. The
+                                // length ends one character before "Group:", so text is taken only
+                                // when both labels are found and "Group:" comes after the start.
                                 int buggerBegin = s.IndexOf("Properties:") + 13;
                                 int buggerLength = s.IndexOf("Group:") - buggerBegin - 1;  // It MIGHT be Weapon Group
-                                if ((0 < buggerBegin) && 0 < buggerLength) {
+                                if ((12 < buggerBegin) && 0 < buggerLength) {
                                     if (0 < sb.Length) {
                                         sb.Append("\n");
                                     }

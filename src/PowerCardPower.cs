@@ -68,7 +68,8 @@ namespace CharTracker {
             _parent.BasicAttackList.Add(_bah);
 
             string name = (null == _rulesElem) ? null : _workspace.RulesElementName(_rulesElem);
-            Debug.Assert(null != name);
+            // A blank card has no rules element, and so no name.
+            Debug.Assert(null == _rulesElem || null != name);
 
             // This is a case-sensitive substring test on the element name. A null name gives
             // false.
