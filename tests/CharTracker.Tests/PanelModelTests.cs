@@ -12,11 +12,6 @@ namespace CharTracker.Tests
     /// </summary>
     public unsafe class PanelModelTests
     {
-        static void Set(object o, string field, object value)
-        {
-            o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, value);
-        }
-
         [Fact]
         public void ActionPointConditionalsAreAnnounced()
         {
@@ -51,10 +46,10 @@ namespace CharTracker.Tests
             var notes = (NoteHolder)RuntimeHelpers.GetUninitializedObject(typeof(NoteHolder));
             notes.Notes = new Dictionary<string, string>();
             notes.Defaults = new Dictionary<string, string>();
-            Set(notes, "_relationType", new Dictionary<string, NoteRelation>());
-            Set(notes, "_relationKeys", new Dictionary<string, string>());
-            Set(notes, "_ws", ws);
-            Set(notes, "_type", Pointer.Box(ws.StockTypeFeat(), typeof(D20Type*)));
+            TestCharacter.Set(notes, "_relationType", new Dictionary<string, NoteRelation>());
+            TestCharacter.Set(notes, "_relationKeys", new Dictionary<string, string>());
+            TestCharacter.Set(notes, "_ws", ws);
+            TestCharacter.Set(notes, "_type", Pointer.Box(ws.StockTypeFeat(), typeof(D20Type*)));
             notes.Initialize();
             Assert.Equal("Not surprised", notes.Notes["ALERT"]);
 

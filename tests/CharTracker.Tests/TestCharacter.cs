@@ -44,8 +44,16 @@ namespace CharTracker.Tests
         public static CharacterSheet Sheet(D20Workspace ws)
         {
             CharacterSheet sheet = (CharacterSheet)RuntimeHelpers.GetUninitializedObject(typeof(CharacterSheet));
-            typeof(CharacterSheet).GetField("m_workspace", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(sheet, ws);
+            Set(sheet, "m_workspace", ws);
             return sheet;
+        }
+
+        /// <summary>
+        /// Sets a private field of the object's own class.
+        /// </summary>
+        public static void Set(object o, string field, object value)
+        {
+            o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, value);
         }
     }
 }
