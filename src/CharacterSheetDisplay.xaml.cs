@@ -702,7 +702,6 @@ namespace CharTracker
         #endregion
         #region Add/Remove Panels
         public void DebugLine(string msg) {
-            var tmp = false;
         }
 
         public void Update(bool resetLists){
