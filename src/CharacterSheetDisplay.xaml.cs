@@ -21,10 +21,10 @@ namespace CharTracker
 
         private const int JournalEntriesPerPage = 4;
 
-        public const char separatorPage = (char)'&';
-        public const char separatorColumn = (char)'|';
-        public const char separatorPanel = (char)'/';
-        public const char separatorProp = (char)'=';
+        public const char separatorPage = '&';
+        public const char separatorColumn = '|';
+        public const char separatorPanel = '/';
+        public const char separatorProp = '=';
 
         public static readonly DependencyProperty DisplayNameProperty =
             DependencyProperty.Register("DisplayName", typeof(string), typeof(CharacterSheetDisplay),
