@@ -1259,19 +1259,19 @@ namespace CharTracker
         public void UpdatePowerCardPages() {
             var restructured = false;
             var confirmedCardsLength = 0;
-            var powerCardPageCount = -1;
+            var pageIndex = -1;
             var hasBlankPage = false;
             var lastPageCards = new List<IntIntHash>();
             foreach (var pl in _pageLayouts) {
                 // This counter advances for every page, not only power card pages, so it ends up
                 // as each page's index in _pageLayouts. RemovePage needs that index later.
-                powerCardPageCount ++;
+                pageIndex ++;
                 if (CharacterSheet.PageStyle.PowerCards == pl.BaseStyle) {
                     if(pl.IsBlankPage){
                         hasBlankPage = true;
                     }else{
                         confirmedCardsLength += pl.MaxNumCards;
-                        lastPageCards.Add(new IntIntHash(pl.MaxNumCards, powerCardPageCount));
+                        lastPageCards.Add(new IntIntHash(pl.MaxNumCards, pageIndex));
                     }
                 }
             }
@@ -1304,7 +1304,7 @@ namespace CharTracker
             }
             // This should contain *EVERYTHING* we ever try to display now, so (in theory) this will
             // be the most efficient way to do this setup process
-            var pageCounter = 0;
+            var cardIndex = 0;
             foreach (var pl in _pageLayouts) {
                 if (CharacterSheet.PageStyle.PowerCards == pl.BaseStyle && !pl.IsBlankPage) {
                     // The page keeps the cards it was dealt last time, so they are dealt anew.
@@ -1313,11 +1313,11 @@ namespace CharTracker
                         // Hidden cards stay in PowerCardList but are skipped here, so they take no
                         // slot on any page. A page may get fewer than MaxNumCards once the list
                         // runs out.
-                        while (pageCounter < PowerCardList.Count && PowerCardList[pageCounter].Visibility != Visibility.Visible) {
-                            pageCounter++;
+                        while (cardIndex < PowerCardList.Count && PowerCardList[cardIndex].Visibility != Visibility.Visible) {
+                            cardIndex++;
                         }
-                        if(pageCounter < PowerCardList.Count && pageCounter < PowerCardList.Count) {
-                            pl.PowerCards.Add(PowerCardList[pageCounter++]);
+                        if(cardIndex < PowerCardList.Count && cardIndex < PowerCardList.Count) {
+                            pl.PowerCards.Add(PowerCardList[cardIndex++]);
                         }
                     }
                     pl.Update();
