@@ -1884,8 +1884,8 @@ namespace CharTracker
         }
 
         public void ApplyMilestone() {
-            var a = _parent.ToInt(_workspace.GetTextString("CUR_Milestones"));
-            _workspace.SetTextString("CUR_Milestones", (++a).ToString());
+            var milestones = _parent.ToInt(_workspace.GetTextString("CUR_Milestones"));
+            _workspace.SetTextString("CUR_Milestones", (++milestones).ToString());
 
             var apStr = _workspace.GetTextString("CUR_Action Points");
             // An empty action point value means no stored count yet, so the stock base value is
