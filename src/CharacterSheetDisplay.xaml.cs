@@ -1932,14 +1932,12 @@ namespace CharTracker
 
             // Then reset magic items
             CharLoot* charLoot = null;
-            var val = String.Empty;
             while (null != (charLoot = _workspace.IterateCharLoot(charLoot))) {
                 var id = "USAGE_" + _workspace.CharLootName(charLoot);
                 var str = _workspace.GetTextString(id);
-                val = str;
                 // Only item flags that are currently "true" are rewritten, so items with no stored
                 // flag get none.
-                if (null != str && val == "true") {
+                if (null != str && str == "true") {
                     _workspace.SetTextString(id, "false");
                 }
             }
