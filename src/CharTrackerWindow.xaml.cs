@@ -556,11 +556,11 @@ namespace CharTracker
   /// <summary>
   /// Returns 0 for null, non-numeric or overflowing input instead of throwing.
   /// </summary>
-  public int ToInt(string p)
+  public int ToInt(string text)
   {
    try
    {
-    return int.Parse(p);
+    return int.Parse(text);
    }
    catch
    {
@@ -1150,8 +1150,8 @@ namespace CharTracker
     return;
    }
 
-   bool visibleState = CurrentDisplay.ToggleButtonVisibility();
-   if (visibleState == true)
+   bool toggled = CurrentDisplay.ToggleButtonVisibility();
+   if (toggled == true)
    {
     // The header flips between "Hide…" and "Show…" only when ToggleButtonVisibility returns true.
     // Otherwise it keeps its current text.
@@ -1251,9 +1251,9 @@ namespace CharTracker
 
    CurrentDisplay.SetZoomLevel(zoomLevel);
 	
-   foreach (MenuItem m2 in MenuHeaderZoom.Items)
+   foreach (MenuItem zoomItem in MenuHeaderZoom.Items)
    {
-    m2.IsChecked = false;
+    zoomItem.IsChecked = false;
    }
    mi.IsChecked = true;
 
@@ -1472,15 +1472,15 @@ namespace CharTracker
    {
     CharLevel* lev;
 
-    System.UInt32 level;
+    System.UInt32 scoreIndex;
 
     // If the scores are not valid, clear them
     if (!workspace.legal_scores())
     {
      // Illegal scores are all reset to 0, not just the ones that are out of range.
-     for (level = 0; level < workspace.num_scores(); level++)
+     for (scoreIndex = 0; scoreIndex < workspace.num_scores(); scoreIndex++)
      {
-      workspace.set_score(level, 0);
+      workspace.set_score(scoreIndex, 0);
      }
     }
     
@@ -1491,21 +1491,21 @@ namespace CharTracker
 		// The scan restarts from the first choice whenever a choice was removed or re-chosen,
 		// because either change can make other choices illegal. The loop ends only after a full
 		// pass where Remove reported false and no choice was re-chosen.
-		M_D20Choice temp;
+		M_D20Choice choice;
 		while (keepExamining)
 		{
 			keepExamining = false;
-			temp = null;
+			choice = null;
 
-			while (null != (temp = workspace.IterateCharChoices(temp)))
+			while (null != (choice = workspace.IterateCharChoices(choice)))
 			{
-				if (temp.IsUserEdit(workspace))
+				if (choice.IsUserEdit(workspace))
 				{
-					keepExamining |= temp.Remove(workspace); // Restart the examination from the top if one was removed
+					keepExamining |= choice.Remove(workspace); // Restart the examination from the top if one was removed
 				}
-				else if (!temp.IsLegalChoice(workspace))
+				else if (!choice.IsLegalChoice(workspace))
 				{
-					temp.Choose(workspace); // change to -1
+					choice.Choose(workspace); // change to -1
 					keepExamining = true; // had to choose so start over
 				}
 			}
