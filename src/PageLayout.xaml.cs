@@ -380,15 +380,15 @@ namespace CharTracker
             CardGrid.RowDefinitions.Clear();
 
             // Add our new definitions
-            _cardsHigh = (int)ContentGrid.Height / 321;
+            _cardsHigh = (int)ContentGrid.Height / PowerCard.CardHeightPixels;
             // Integer division keeps whole cards only. Portrait gives 993 / 321 = 3 rows and 744 /
             // 233 = 3 columns; landscape gives 744 / 321 = 2 rows and 993 / 233 = 4 columns.
-            _cardsWide = (int)ContentGrid.Width / 233;
+            _cardsWide = (int)ContentGrid.Width / PowerCard.CardWidthPixels;
 
             for (int i = 0; i < _cardsHigh; i++)
             {
                 RowDefinition newRowDef = new RowDefinition();
-                newRowDef.Height = new GridLength(321);
+                newRowDef.Height = new GridLength(PowerCard.CardHeightPixels);
                 newRowDef.Height = GridLength.Auto;
                 CardGrid.RowDefinitions.Add(newRowDef);
             }
@@ -396,15 +396,15 @@ namespace CharTracker
             for (int i = 0; i < _cardsWide; i++)
             {
                 ColumnDefinition newColumnDefinition = new ColumnDefinition();
-                newColumnDefinition.Width = new GridLength(233);
+                newColumnDefinition.Width = new GridLength(PowerCard.CardWidthPixels);
                 newColumnDefinition.Width = GridLength.Auto;
                 CardGrid.ColumnDefinitions.Add(newColumnDefinition);
             }
 
             // Sizes the grid to whole cards, e.g. 3 × 233 = 699 by 3 × 321 = 963 on a portrait
             // page.
-            CardGrid.Width = (_cardsWide * 233);
-            CardGrid.Height = (_cardsHigh * 321);
+            CardGrid.Width = (_cardsWide * PowerCard.CardWidthPixels);
+            CardGrid.Height = (_cardsHigh * PowerCard.CardHeightPixels);
         }
         public void PlaceCards()
         {
