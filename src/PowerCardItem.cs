@@ -257,23 +257,23 @@ namespace CharTracker {
         /// plus its name. A stock base gives its ID, followed by the enchantment ID when there is
         /// one. A single-element array gives an empty string.
         /// </summary>
-        protected unsafe override string GetInternalId(params RulesElement*[] rulesElemeArray) {
-            if (0 < rulesElemeArray.Length) {
-                if (null == rulesElemeArray[0])
+        protected unsafe override string GetInternalId(params RulesElement*[] rulesElemArray) {
+            if (0 < rulesElemArray.Length) {
+                if (null == rulesElemArray[0])
                 {
                     return String.Empty;
                 }
 
-                if (_workspace.RulesElementCustom(rulesElemeArray[0]))
+                if (_workspace.RulesElementCustom(rulesElemArray[0]))
                 {
-                    return "_CUSTOM_" + _workspace.RulesElementName(rulesElemeArray[0]);
+                    return "_CUSTOM_" + _workspace.RulesElementName(rulesElemArray[0]);
                 }
                 else
                 {
-                    return (rulesElemeArray.Length > 1) ?
-                        ((null != rulesElemeArray[1]) ?
-                            (_workspace.RulesElementID(rulesElemeArray[0]) + _workspace.RulesElementID(rulesElemeArray[1])) :
-                                _workspace.RulesElementID(rulesElemeArray[0])) :
+                    return (rulesElemArray.Length > 1) ?
+                        ((null != rulesElemArray[1]) ?
+                            (_workspace.RulesElementID(rulesElemArray[0]) + _workspace.RulesElementID(rulesElemArray[1])) :
+                                _workspace.RulesElementID(rulesElemArray[0])) :
                             string.Empty;
                 }
             }
@@ -359,15 +359,15 @@ namespace CharTracker {
             CharLoot* cl = ((null == _lootId) ? null : _workspace.FindWeapon(_lootId));
             if (null != cl) {
                 PowerName = _workspace.CharLootName(cl);
-                RulesElement* re = _workspace.CharLootBase(cl);
-                RulesElement* re2 = _workspace.CharLootEnchant(cl);
+                RulesElement* baseRe = _workspace.CharLootBase(cl);
+                RulesElement* enchRe = _workspace.CharLootEnchant(cl);
                 // Weapon-style cards give the space to properties and notes (135 and 76). The
                 // others split it between properties and details (68 and 97).
                 bool isWeapon = (this is PowerCardNormalItem || this is PowerCardNormalWeapon);  // At present these are the only option
-                bool isUntrainedAndMagic =
-                    (_workspace.RulesElement_type(re) != _workspace.StockTypeWeapon()
-                    && (BasicUtils.IsMagicImplement(_workspace, re) || BasicUtils.IsNonMagicImplement(_workspace, re)));
-                Page = GetAbbreviatedBookString(_workspace.RulesElementSource(re));
+                bool isNonWeaponImplement =
+                    (_workspace.RulesElement_type(baseRe) != _workspace.StockTypeWeapon()
+                    && (BasicUtils.IsMagicImplement(_workspace, baseRe) || BasicUtils.IsNonMagicImplement(_workspace, baseRe)));
+                Page = GetAbbreviatedBookString(_workspace.RulesElementSource(baseRe));
                 if (isWeapon) {
                 PropertiesHeight = 135.0;
                 PowerDetailsHeight = 0.0;
@@ -379,29 +379,29 @@ namespace CharTracker {
                 NotesHeight = 0.0;
                     
                 }
-                if (!_workspace.RulesElementCustom(re)) {
+                if (!_workspace.RulesElementCustom(baseRe)) {
                     // The enchantment, when present, supplies the specifics, magic type,
                     // enhancement, critical, level and price. Base-only stats always come from the
                     // base element.
-                    RulesElement* re3 = (null != re2) ? re2 : re;
-                    PowerDetails = BuildSpecifics(null, re3, ExcludedFields, "");
-                    ArmorBonus = _workspace.RulesElementField(re, "Armor Bonus");
-                    SkillBonus = _workspace.RulesElementField(re, "Check");
-                    SpeedBonus = _workspace.RulesElementField(re, "Speed");
-                    ProficiencyBonus = _workspace.RulesElementField(re, "Proficiency Bonus");
+                    RulesElement* specificsRe = (null != enchRe) ? enchRe : baseRe;
+                    PowerDetails = BuildSpecifics(null, specificsRe, ExcludedFields, "");
+                    ArmorBonus = _workspace.RulesElementField(baseRe, "Armor Bonus");
+                    SkillBonus = _workspace.RulesElementField(baseRe, "Check");
+                    SpeedBonus = _workspace.RulesElementField(baseRe, "Speed");
+                    ProficiencyBonus = _workspace.RulesElementField(baseRe, "Proficiency Bonus");
                     Quantity = _workspace.CharLootCount(cl);
-                    Weight = NumberHelpers.TryParseInt32Invariant(_workspace.RulesElementField(re, "Weight"));
-                    BaseDamage = _workspace.RulesElementField(re, "Damage");
-                    Group = _workspace.RulesElementField(re, "Group");
-                    Range = _workspace.RulesElementField(re, "Range");
-                    MagicItemType = _workspace.RulesElementField(re3, "Magic Item Type");
-                    Enhancement = _workspace.RulesElementField(re3, "Enhancement");
-                    Critical = _workspace.RulesElementField(re3, "Critical");
-                    StringBuilder sb = GetProperties(re3);
+                    Weight = NumberHelpers.TryParseInt32Invariant(_workspace.RulesElementField(baseRe, "Weight"));
+                    BaseDamage = _workspace.RulesElementField(baseRe, "Damage");
+                    Group = _workspace.RulesElementField(baseRe, "Group");
+                    Range = _workspace.RulesElementField(baseRe, "Range");
+                    MagicItemType = _workspace.RulesElementField(specificsRe, "Magic Item Type");
+                    Enhancement = _workspace.RulesElementField(specificsRe, "Enhancement");
+                    Critical = _workspace.RulesElementField(specificsRe, "Critical");
+                    StringBuilder sb = GetProperties(specificsRe);
                     // For armor, "Special: <text>" and a newline go in front of the property
                     // lines.
-                    if (_workspace.RulesElement_type(re) == _workspace.StockTypeArmor()) { // Prepend 'SPECIAL' if there's SPECIAL
-                        string special = _workspace.RulesElementField(re, "Special");
+                    if (_workspace.RulesElement_type(baseRe) == _workspace.StockTypeArmor()) { // Prepend 'SPECIAL' if there's SPECIAL
+                        string special = _workspace.RulesElementField(baseRe, "Special");
                         if (!string.IsNullOrEmpty(special)) {
                             StringBuilder sb2 = new StringBuilder();
                             sb2.Append("Special: ");
@@ -411,26 +411,26 @@ namespace CharTracker {
                             sb = sb2;
                         }
                     }
-                    if (isUntrainedAndMagic) {  // Items without detailed info (e.g., primitive weapons)
-                        if (null == re2) {
-                            string s = _workspace.RulesElementField(re, "Full Text");
+                    if (isNonWeaponImplement) {  // Items without detailed info (e.g., primitive weapons)
+                        if (null == enchRe) {
+                            string s = _workspace.RulesElementField(baseRe, "Full Text");
                             if (!string.IsNullOrEmpty(s)) {
                                 // The start is 13 characters past the index of "Properties:", an
                                 // 11-character label plus two more, so a missing label gives 12. The
                                 // length ends one character before "Group:", so text is taken only
                                 // when both labels are found and "Group:" comes after the start.
-                                int buggerBegin = s.IndexOf("Properties:") + 13;
-                                int buggerLength = s.IndexOf("Group:") - buggerBegin - 1;  // It MIGHT be Weapon Group
-                                if ((12 < buggerBegin) && 0 < buggerLength) {
+                                int propertiesTextStart = s.IndexOf("Properties:") + 13;
+                                int propertiesTextLength = s.IndexOf("Group:") - propertiesTextStart - 1;  // It MIGHT be Weapon Group
+                                if ((12 < propertiesTextStart) && 0 < propertiesTextLength) {
                                     if (0 < sb.Length) {
                                         sb.Append("\n");
                                     }
-                                    sb.Append(s.Substring(buggerBegin, buggerLength));
+                                    sb.Append(s.Substring(propertiesTextStart, propertiesTextLength));
                                 }
                             }
                         }
                         else {
-                            string s = _workspace.RulesElementField(re, "Properties");
+                            string s = _workspace.RulesElementField(baseRe, "Properties");
                             if (!string.IsNullOrEmpty(s)) {
                                 if (0 < sb.Length) {
                                     sb.Append("\n");
@@ -461,23 +461,23 @@ namespace CharTracker {
                         }
                     }
                     else if (sb.Length < 1) {
-                        string s = _workspace.RulesElementField(re, "Description");
+                        string s = _workspace.RulesElementField(baseRe, "Description");
                         ReplaceTable(ref s);
                         sb.Append(s);
                     }
                     Properties = sb.ToString();
                     Notes = _workspace.CharLootNote(cl);
-                    ItemSlot = _workspace.RulesElementField(re, "Item Slot");
-                    Level = _workspace.RulesElementField(re3, "Level");
-                    Price = _workspace.RulesElementField(re3, "Gold");
+                    ItemSlot = _workspace.RulesElementField(baseRe, "Item Slot");
+                    Level = _workspace.RulesElementField(specificsRe, "Level");
+                    Price = _workspace.RulesElementField(specificsRe, "Gold");
 
                     // Cleared first, so flags from an earlier item do not carry over. Several
                     // flags can be set, and the liner ends on the last usage matched.
                     CheckedAtWill = CheckedEncounter = CheckedDaily = false;
-                    for (int i = 0; i < _workspace.RulesElementSpecificCount(re3); i++) {
-                        string special = _workspace.RulesElementSpecificField(re3, i);
-                        if (special.Contains("Power")) {
-                            string val = _workspace.RulesElementSpecificValue(re3, i);
+                    for (int i = 0; i < _workspace.RulesElementSpecificCount(specificsRe); i++) {
+                        string fieldName = _workspace.RulesElementSpecificField(specificsRe, i);
+                        if (fieldName.Contains("Power")) {
+                            string val = _workspace.RulesElementSpecificValue(specificsRe, i);
                             if (val.Contains("At-Will")) {
                                 LinerAtWill();
                                 CheckedAtWill = true;
@@ -496,10 +496,10 @@ namespace CharTracker {
                 else {
                     // A custom item fills only its description, notes, quantity and damage. Other
                     // fields keep their earlier values.
-                    PowerDetails = BuildDetails(_workspace.RulesElementDescription(re));
+                    PowerDetails = BuildDetails(_workspace.RulesElementDescription(baseRe));
                     Notes = _workspace.CharLootNote(cl);
                     Quantity = _workspace.CharLootCount(cl);
-                    BaseDamage = _workspace.RulesElementField(re, "Damage");
+                    BaseDamage = _workspace.RulesElementField(baseRe, "Damage");
                 }
             }
             // Runs on every path, including when the loot was not found.
