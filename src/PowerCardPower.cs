@@ -247,9 +247,9 @@ namespace CharTracker {
         /// </summary>
         public override void SetLayoutXml(XElement xe) {
             base.SetLayoutXml(xe);
-            XElement xe2 = null;
-            if (null != (xe2 = xe.Element(XName.Get("WeaponSelections")))) {
-                _bah.SetLayoutXml(xe2);
+            XElement weaponSelections = null;
+            if (null != (weaponSelections = xe.Element(XName.Get("WeaponSelections")))) {
+                _bah.SetLayoutXml(weaponSelections);
             }
         }
 
@@ -453,14 +453,14 @@ namespace CharTracker {
             // breakdowns) use the melee-preferred reading.
             if (_workspace.IsDualPower(_rulesElem) && null != weapon && _workspace.IsDualWeapon(weapon)) {
                 stats = _workspace.PowerStats(weapon, _rulesElem, D20Workspace.PREFER_MELEE);
-                var tmpStats = _workspace.PowerStats(weapon, _rulesElem, D20Workspace.PREFER_RANGE);
+                _workspace.PowerStats(weapon, _rulesElem, D20Workspace.PREFER_RANGE);
             }
             else {
                 stats = _workspace.PowerStats(weapon, _rulesElem);
             }
             if (null != stats) {
                 if (PowerDetailsFlags.AnyFlagsMatch(flags, PowerDetailsFlags.ShowStats)) {
-                    D20PowerStats tmpStats = null;
+                    D20PowerStats weaponStats = null;
                     // Separates the weapon lines from the text already in the block. Inside the
                     // loop, a newline is added only between lines.
                     if (0 < _bah.GetSelectedCount()) {
@@ -473,20 +473,20 @@ namespace CharTracker {
                             // The "(Melee)" and "(Range)" suffixes on the item name pick which
                             // mode of the weapon is costed.
                             if (w.ItemName.EndsWith("(Melee)")) {
-                                tmpStats = _workspace.PowerStats(w.Weapon, _rulesElem, D20Workspace.PREFER_MELEE | extraFlags);
+                                weaponStats = _workspace.PowerStats(w.Weapon, _rulesElem, D20Workspace.PREFER_MELEE | extraFlags);
                             }
                             else if (w.ItemName.EndsWith("(Range)")) {
-                                tmpStats = _workspace.PowerStats(w.Weapon, _rulesElem, D20Workspace.PREFER_RANGE | extraFlags);
+                                weaponStats = _workspace.PowerStats(w.Weapon, _rulesElem, D20Workspace.PREFER_RANGE | extraFlags);
                             }
                             else {
-                                tmpStats = _workspace.PowerStats(w.Weapon, _rulesElem, extraFlags);
+                                weaponStats = _workspace.PowerStats(w.Weapon, _rulesElem, extraFlags);
                             }
-                            if (null != tmpStats) {
+                            if (null != weaponStats) {
                                 if (!firstTime) {
                                     result.TextBlock.Inlines.Add(new Run("\n"));
                                 }
                                 StringBuilder sb = new StringBuilder();
-                                BuildPowerStatLine(sb, w.ItemName, tmpStats.attack, tmpStats.damage);
+                                BuildPowerStatLine(sb, w.ItemName, weaponStats.attack, weaponStats.damage);
                                 result.TextBlock.Inlines.Add(new Run(sb.ToString()));
                                 firstTime = false;
                             }
