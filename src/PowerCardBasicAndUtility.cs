@@ -166,24 +166,24 @@ namespace CharTracker
             // an empty string.
             var defRegex = new System.Text.RegularExpressions.Regex(@"vs\.\s+(\w+)", System.Text.RegularExpressions.RegexOptions.Compiled);
             var matches = defRegex.Matches(atkStr);
-            var testStr = string.Empty;
+            var firstDefense = string.Empty;
             foreach (var match in matches)
             {
                 var groups = ((System.Text.RegularExpressions.Match)match).Groups;
                 if ((0 < groups.Count) && !String.IsNullOrEmpty(groups[1].Value))
                 {
-                    if (string.IsNullOrEmpty(testStr))
+                    if (string.IsNullOrEmpty(firstDefense))
                     {
-                        testStr = groups[1].Value;
+                        firstDefense = groups[1].Value;
                     }
-                    else if (groups[1].Value != testStr)
+                    else if (groups[1].Value != firstDefense)
                     {
-                        const string SingleTarget = "*";
-                        return SingleTarget;
+                        const string MixedDefenses = "*";
+                        return MixedDefenses;
                     }
                 }
             }
-            return GetAbbreviatedDefenseString(testStr);
+            return GetAbbreviatedDefenseString(firstDefense);
         }
 
         /// <summary>
