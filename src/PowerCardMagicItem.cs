@@ -40,8 +40,7 @@ namespace CharTracker
                 card.Name = InternalId;
                 return card;
             }
-            string str = _lootId.ToXMLString();
-            XElement lootEl = XElement.Parse(str);
+            XElement lootEl = XElement.Parse(_lootId.ToXMLString());
             card.Add(lootEl);
             return card;
         }
