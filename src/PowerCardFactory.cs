@@ -73,16 +73,16 @@ namespace CharTracker
         public static unsafe PowerCard GenerateFromRulesElementID(CharacterSheetDisplay parent, string ruleID)
         {
             // Is this comming from an item power that must be taken into account?
-            RulesElement* test = parent.Workspace.FindRulesElement(ruleID);
+            RulesElement* elem = parent.Workspace.FindRulesElement(ruleID);
             // Returns null when the ID is not in the loaded rules data, so a saved card for such
             // an element yields no card.
-            if (null == test) return null;
+            if (null == elem) return null;
 
             // Item sets get an info card, and every other element is treated as a power.
-            if (parent.Workspace.RulesElement_type(test) == parent.Workspace.StockTypeItemSet())
-                return GenerateFromRulesElementSet(parent, test);
+            if (parent.Workspace.RulesElement_type(elem) == parent.Workspace.StockTypeItemSet())
+                return GenerateFromRulesElementSet(parent, elem);
             else
-                return GenerateFromRulesElementPower(parent, test);
+                return GenerateFromRulesElementPower(parent, elem);
         }
 
         public static unsafe PowerCard GenerateFromRulesElementSet(CharacterSheetDisplay parent, RulesElement* elem)
@@ -92,8 +92,7 @@ namespace CharTracker
 
         public static unsafe PowerCard GenerateFromCharElementPower(CharacterSheetDisplay parent, CharElement* power)
         {
-            RulesElement* solpow = parent.Workspace.CharToRulesElement(power);
-            return GenerateFromRulesElementPower(parent, solpow);
+            return GenerateFromRulesElementPower(parent, parent.Workspace.CharToRulesElement(power));
         }
 
         public static unsafe PowerCard GenerateFromRulesElementPower(CharacterSheetDisplay parent, RulesElement* power)
@@ -101,7 +100,7 @@ namespace CharTracker
             if (null == power) return null;
 
             string powType = parent.Workspace.RulesElementField(power, "Power Type");
-            string powName = parent.Workspace.RulesElementName(power);
+            parent.Workspace.RulesElementName(power);
 
             // Only a Utility Power Type is kept; otherwise Power Usage decides the card. For
             // example, "Daily (Special)" becomes "Daily" and an empty usage becomes "Utility".
@@ -167,15 +166,15 @@ namespace CharTracker
             }
             else
             {
-                bool magichead = false;
+                bool isWeaponOrImplement = false;
 
                 // Test for implement or weapon
                 D20Type* type = workspace.RulesElement_type(baseItem);
                 // Weapons and implements share the magic weapon card. Every other enchanted or
                 // magic item gets the magic item card.
-                if (type == workspace.StockTypeWeapon() || workspace.IsImplement(baseItem)) magichead = true;
+                if (type == workspace.StockTypeWeapon() || workspace.IsImplement(baseItem)) isWeaponOrImplement = true;
 
-                if (!magichead)
+                if (!isWeaponOrImplement)
                     return new PowerCardMagicItem(parent, lootId, "Magic Item");
                 else
                     return new PowerCardMagicWeapon(parent, lootId, "Magic Weapon");
