@@ -88,13 +88,13 @@ namespace CharTracker
                         // "Melee: +1 to hit" becomes a bold "Melee: " followed by "+1 to hit.".
                         // Text with no colon is shown whole, without a label. Only the first colon
                         // ends the label, so the effect keeps any later ones.
-                        var str = item.Split(new[] { ':' }, 2);
-                        if (str.Length > 1)
+                        var parts = item.Split(new[] { ':' }, 2);
+                        if (parts.Length > 1)
                         {
                             ++pos;
-                            details.TextBlock.Inlines.Add(new Bold(new Run(indent + str[0] + ": ")));
+                            details.TextBlock.Inlines.Add(new Bold(new Run(indent + parts[0] + ": ")));
                         }
-                        var effect = str[pos];
+                        var effect = parts[pos];
                         // A period is added only when the effect does not already end with one.
                         if (!effect.EndsWith("."))
                         {
