@@ -33,16 +33,16 @@ namespace CharTracker
         /// <summary>
         /// Duplicates are kept, and lookups return the pair added first.
         /// </summary>
-        public void Add(string s1, string s2) { _list1.Add(s1); _list2.Add(s2); }
-        public string Lookup(string s1) {
-            int i = _list1.IndexOf(s1);
-            if ((i>=0)&&(i<_list2.Count)) return _list2[i];
+        public void Add(string key, string value) { _keys.Add(key); _values.Add(value); }
+        public string Lookup(string key) {
+            int i = _keys.IndexOf(key);
+            if ((i>=0)&&(i<_values.Count)) return _values[i];
             return null;
         }
-        public string ReverseLookup(string s2)  {
-            int i = _list2.IndexOf(s2);
-            if ((i >= 0) && (i < _list1.Count))
-                return _list1[i];
+        public string ReverseLookup(string value)  {
+            int i = _values.IndexOf(value);
+            if ((i >= 0) && (i < _keys.Count))
+                return _keys[i];
             return null;
         }
 
@@ -50,11 +50,11 @@ namespace CharTracker
         /// These return the internal lists, not copies. Adding or removing through them breaks the
         /// index pairing.
         /// </summary>
-        public List<string> GetKeys() { return _list1; }
-        public List<string> GetVals() { return _list2; }
-        public int Count { get { return _list1.Count; } }
+        public List<string> GetKeys() { return _keys; }
+        public List<string> GetVals() { return _values; }
+        public int Count { get { return _keys.Count; } }
 
-        private List<string> _list1 = new List<string>();
-        private List<string> _list2 = new List<string>();
+        private List<string> _keys = new List<string>();
+        private List<string> _values = new List<string>();
     }
 }
