@@ -222,16 +222,16 @@ namespace CharTracker
                 // The flat modifier runs from the last '+', or else the last '-', to the end.
                 // "1d8+7" yields "+7" and "1d8-1" yields "-1". With neither sign the whole
                 // expression is passed to the parser.
-                int ends = Stats.damage.LastIndexOf('+');
-                if (-1 == ends)
-                    ends = Stats.damage.LastIndexOf('-');
+                int modifierStart = Stats.damage.LastIndexOf('+');
+                if (-1 == modifierStart)
+                    modifierStart = Stats.damage.LastIndexOf('-');
 
-                if (-1 == ends)
-                    ends = 0;
+                if (-1 == modifierStart)
+                    modifierStart = 0;
 
                 // This is only false for an empty damage string, which leaves sum at 0.
-                if (ends > -1 && ends < Stats.damage.Length)
-                    sum = NumberHelpers.TryParseInt(Stats.damage.Substring(ends));
+                if (modifierStart > -1 && modifierStart < Stats.damage.Length)
+                    sum = NumberHelpers.TryParseInt(Stats.damage.Substring(modifierStart));
 
                 // backgroundMod totals the listed bonuses whose names match no known prefix. sum
                 // ends as the part of the flat modifier that the listed bonuses do not explain.
@@ -367,22 +367,20 @@ namespace CharTracker
         {
             this._selectedComboList.Clear();
 
-            var self = this;
-
-            WorkspaceSelectionHeader weapon = null;
-            WorkspaceSelectionItem power = null;
+            WorkspaceSelectionHeader weaponSection = null;
+            WorkspaceSelectionItem item = null;
             // Only the by-weapon tree is walked, and it holds every item, empty slots included.
             // Each selected empty slot adds its CombinedName " ", so repeated " " entries are
             // expected. The next build counts them back into slots.
-            for (int i = 0; i < self.GetWorkspaceWeapons.Count; i++)
+            for (int i = 0; i < this.GetWorkspaceWeapons.Count; i++)
             {
-                weapon = self.GetWorkspaceWeapons[i];
-                for (int j = 0; j < weapon.Children.Count; j++)
+                weaponSection = this.GetWorkspaceWeapons[i];
+                for (int j = 0; j < weaponSection.Children.Count; j++)
                 {
-                    power = weapon.Children[j];
-                    if (power != null && power.Selected)
+                    item = weaponSection.Children[j];
+                    if (item != null && item.Selected)
                     {
-                        _selectedComboList.Add(power.CombinedName);
+                        _selectedComboList.Add(item.CombinedName);
                     }
                 }
             }
@@ -635,7 +633,7 @@ namespace CharTracker
             ocWorkspaceWeaponsByWeapon.Add(weaponSection);
 
             //Track off_screen overflow as the user selects/unselects items
-            int unCount = 0;
+            int savedEmptySlots = 0;
 
             // Each " " entry in the saved list restores one selected empty slot, up to the four
             // built below.
@@ -644,7 +642,7 @@ namespace CharTracker
                 foreach (String combo in _selectedComboList)
                 {
                     if (" " == combo)
-                        unCount++;
+                        savedEmptySlots++;
                 }
             }
 
@@ -661,10 +659,10 @@ namespace CharTracker
 
 				if (userCustomized)
                 {
-                    if (unCount > 0)
+                    if (savedEmptySlots > 0)
                     {
                         selectionItem.Selected = true;
-                        unCount--;
+                        savedEmptySlots--;
                     }
                     else
                     {
