@@ -300,7 +300,7 @@ namespace CharTracker
         {
             CharLoot* weapon = null;
             bool blank = _parent.IsBlankSheet;
-            List<WeaponSelection> simples = new List<WeaponSelection>();
+            List<WeaponSelection> rows = new List<WeaponSelection>();
             while ((weapon = _workspace.IterateWeapons(weapon)) != null)
             {
                 // Only weapons the character holds at least one of are listed.
@@ -317,16 +317,16 @@ namespace CharTracker
                         // against these exact strings.
                         if (_workspace.IsDualWeapon(weapon))
                         {
-                            RulesElement* recore = _workspace.DefaultPower(weapon, D20Workspace.PREFER_MELEE);
+                            RulesElement* meleePower = _workspace.DefaultPower(weapon, D20Workspace.PREFER_MELEE);
                             displayName = _workspace.CharLootName(weapon) + " (Melee)";
-                            WeaponSelection ws = new WeaponSelection(_workspace, displayName, weapon, recore);
+                            WeaponSelection ws = new WeaponSelection(_workspace, displayName, weapon, meleePower);
                             // Example: one weapon plus both unarmed rows gives three picked rows.
                             // The first empty slot then fills the fourth pick, and the other three
                             // slots stay unpicked.
-                            ws.Selected = recon ? _selectedWeapons.Contains(displayName) : !blank && simples.Count < 4;
-                            simples.Add(ws);
-                            RulesElement* reraw = _workspace.DefaultPower(weapon, D20Workspace.PREFER_RANGE);
-                            elementName = _workspace.RulesElementName(reraw);
+                            ws.Selected = recon ? _selectedWeapons.Contains(displayName) : !blank && rows.Count < 4;
+                            rows.Add(ws);
+                            RulesElement* rangedPower = _workspace.DefaultPower(weapon, D20Workspace.PREFER_RANGE);
+                            elementName = _workspace.RulesElementName(rangedPower);
                             if ("Ranged Basic Attack" == elementName)
                             {
                                 displayName = _workspace.CharLootName(weapon) + " (Range)";
@@ -335,9 +335,9 @@ namespace CharTracker
                             {
                                 displayName = elementName + " (" + _workspace.CharLootName(weapon) + ")";
                             }
-                            ws = new WeaponSelection(_workspace, displayName, weapon, reraw);
-                            ws.Selected = recon ? _selectedWeapons.Contains(displayName) : !blank && simples.Count < 4;
-                            simples.Add(ws);
+                            ws = new WeaponSelection(_workspace, displayName, weapon, rangedPower);
+                            ws.Selected = recon ? _selectedWeapons.Contains(displayName) : !blank && rows.Count < 4;
+                            rows.Add(ws);
                         }
                         else
                         {
@@ -346,8 +346,8 @@ namespace CharTracker
                             if (_workspace.IsValidPowerCombo(weapon, re))
                             {
                                 WeaponSelection ws = new WeaponSelection(_workspace, displayName, weapon, re);
-                                ws.Selected = recon ? _selectedWeapons.Contains(displayName) : !blank && simples.Count < 4;
-                                simples.Add(ws);
+                                ws.Selected = recon ? _selectedWeapons.Contains(displayName) : !blank && rows.Count < 4;
+                                rows.Add(ws);
                             }
                         }
                     }
@@ -359,15 +359,15 @@ namespace CharTracker
             if (null != unarmedMeleePower)
             {
                 WeaponSelection melee = new WeaponSelection(_workspace, "Unarmed (Melee)", null, unarmedMeleePower);
-                melee.Selected = recon ? _selectedWeapons.Contains(melee.ItemName) : !blank && simples.Count < 4;
-                simples.Add(melee);
+                melee.Selected = recon ? _selectedWeapons.Contains(melee.ItemName) : !blank && rows.Count < 4;
+                rows.Add(melee);
             }
             RulesElement* unarmedRangePower = _workspace.FindRulesElement(RangedBasicPower, _workspace.StockTypePower());
             if (null != unarmedRangePower)
             {
                 WeaponSelection range = new WeaponSelection(_workspace, "Unarmed (Range)", null, unarmedRangePower);
-                range.Selected = recon ? _selectedWeapons.Contains(range.ItemName) : !blank && simples.Count < 4;
-                simples.Add(range);
+                range.Selected = recon ? _selectedWeapons.Contains(range.ItemName) : !blank && rows.Count < 4;
+                rows.Add(range);
             }
 
             // Contains cannot count repeats, so saved "<empty slot>" entries are counted to know
@@ -389,11 +389,11 @@ namespace CharTracker
                 WeaponSelection ws = new WeaponSelection("<empty slot>");
                 // The post-decrement picks the first emptyCount slots. With a count of 2, slots 0
                 // and 1 are picked.
-                ws.Selected = recon ? emptyCount-- > 0 : blank || simples.Count < 4;
-                simples.Add(ws);
+                ws.Selected = recon ? emptyCount-- > 0 : blank || rows.Count < 4;
+                rows.Add(ws);
             }
 
-            return simples;
+            return rows;
         }
 
         /// <summary>
@@ -518,7 +518,7 @@ namespace CharTracker
         private unsafe int InitWeaponsFromPower()
         {
             // Read before the rebuild. This may be _selectedWeapons itself.
-            List<string> recon = customized ? _selectedWeapons : GetDefaultSelectedWeapons();
+            List<string> namesToSelect = customized ? _selectedWeapons : GetDefaultSelectedWeapons();
             _basicAttackWeaponsToDisplay = new List<WeaponSelection>();
             // Early returns leave an empty list and skip SaveSelections, so the saved names stay
             // as they were.
@@ -540,7 +540,7 @@ namespace CharTracker
             _basicAttackWeaponsToDisplay = new List<WeaponSelection>();
             bool showAll = _parent.ShowAllWeaponsForCards;
 
-            CharLoot* dwfeature = _workspace.DefaultWeapon(power);
+            CharLoot* defaultWeapon = _workspace.DefaultWeapon(power);
 
             int numSelected = 0;
             int numEquipped = 0;
@@ -550,7 +550,7 @@ namespace CharTracker
                 if (_workspace.CharLootCount(weapon) >= 1 && _workspace.IsValidPowerCombo(weapon, power))
                 {
                     bool isEquipped = _workspace.CharLootEquip(weapon) > 0;
-                    bool isDefaultWeapon = weapon == dwfeature;
+                    bool isDefaultWeapon = weapon == defaultWeapon;
 
                     if (_workspace.IsDualPower(power) && _workspace.IsDualWeapon(weapon))
                     {
@@ -624,11 +624,11 @@ namespace CharTracker
                 }
             }
 
-            // Selected must be applied before SaveSelections, because recon may be the very list
-            // SaveSelections clears.
+            // Selected must be applied before SaveSelections, because namesToSelect may be the very
+            // list SaveSelections clears.
             foreach (WeaponSelection wep in _basicAttackWeaponsToDisplay)
             {
-                wep.Selected = recon.Contains(wep.ItemName);
+                wep.Selected = namesToSelect.Contains(wep.ItemName);
             }
             SaveSelections(); // force customized flag update
 
