@@ -21,8 +21,7 @@ namespace CharTracker
 
         public static MobilePanel CreatePanelByStringType(string type)
         {
-            MobilePanel mp = new MobilePanel();
-            return mp;
+            return new MobilePanel();
         }
 
         /// <summary>
@@ -249,12 +248,12 @@ namespace CharTracker
 
                 // Items the content provides always follow Cancel, behind a separator, so the
                 // standard entries keep their order.
-                IProvideContextMenuItems temp = mp.Content as IProvideContextMenuItems;
-                if (temp != null)
+                IProvideContextMenuItems menuProvider = mp.Content as IProvideContextMenuItems;
+                if (menuProvider != null)
                 {
                     mp.ContextMenu.Items.Add(new Separator());
 
-                    var items = temp.ProvideContextMenuItems();
+                    var items = menuProvider.ProvideContextMenuItems();
                     foreach (MenuItem curMi in items)
                     {
                         mp.ContextMenu.Items.Add(curMi);
