@@ -36,7 +36,7 @@ namespace CharTracker
             // This walks logical parents up to the root, or to the first parent that is not a
             // FrameworkElement. Z index only orders siblings within one panel, so every ancestor
             // has to be raised for the dragged panel to draw above neighbouring content.
-            UIElement element = this as UIElement;
+            UIElement element = this;
             while (element != null)
             {
                 Panel.SetZIndex(element, value);
@@ -117,7 +117,7 @@ namespace CharTracker
 
             // The incoming point is relative to the window. The hit test runs against m_pageGrid,
             // so the point is moved into its coordinates first.
-            position = m_windowDescendant.TranslatePoint(position, m_pageGrid);
+            position = m_rootWindow.TranslatePoint(position, m_pageGrid);
 
             // Perform the hit test against a given portion of the visual object tree.
             VisualTreeHelper.HitTest(m_pageGrid, null,
@@ -131,7 +131,7 @@ namespace CharTracker
                 // becomes 50 and then -30, so the index is 1. If the point is below every child,
                 // m_beforeMobilePanel stays null and the index equals the child count, which means
                 // append.
-                Point tmpPoint = m_pageGrid.TranslatePoint(position, _targetSP);
+                Point pointInHolder = m_pageGrid.TranslatePoint(position, _targetSP);
 
                 // Do another Itertor search through the stackpanel looking for top of bottom check
                 IEnumerator enumerator = _targetSP.Children.GetEnumerator();
@@ -141,10 +141,10 @@ namespace CharTracker
                     if (enumerator.Current is FrameworkElement)
                     {
                         FrameworkElement element = enumerator.Current as FrameworkElement;
-                        tmpPoint.Y -= element.ActualHeight;
+                        pointInHolder.Y -= element.ActualHeight;
 
                         // Logic for splitting the top and bottom
-                        if (tmpPoint.Y < 0)
+                        if (pointInHolder.Y < 0)
                         {
                             m_beforeMobilePanel = enumerator.Current as MobilePanel;
                             return;
@@ -184,9 +184,9 @@ namespace CharTracker
             // lets Height fall back to its local value afterwards, so the panel is not pinned at a
             // fixed height.
             this.UpdateLayout();
-            DoubleAnimation depanimate = new DoubleAnimation(0, this.ActualHeight, TimeSpan.FromMilliseconds(400));
-            depanimate.FillBehavior = FillBehavior.Stop;
-            this.BeginAnimation(MobilePanel.HeightProperty, depanimate);
+            DoubleAnimation expandAnimation = new DoubleAnimation(0, this.ActualHeight, TimeSpan.FromMilliseconds(400));
+            expandAnimation.FillBehavior = FillBehavior.Stop;
+            this.BeginAnimation(MobilePanel.HeightProperty, expandAnimation);
         }
 
         // Does the required fancyness to hide the panel from the display
@@ -194,8 +194,8 @@ namespace CharTracker
         {
             // The panel is removed only after shrinking to 0, and the layout is saved after
             // removal so it no longer lists the panel. ParentPage must be set before this runs.
-            DoubleAnimation depanimate = new DoubleAnimation(this.ActualHeight, 0, TimeSpan.FromMilliseconds(400));
-            depanimate.Completed += (sender, eventArg) =>
+            DoubleAnimation shrinkAnimation = new DoubleAnimation(this.ActualHeight, 0, TimeSpan.FromMilliseconds(400));
+            shrinkAnimation.Completed += (sender, eventArg) =>
             {
                 Panel parent = this.Parent as Panel;
                 if (parent != null)
@@ -204,7 +204,7 @@ namespace CharTracker
                 }
                 m_parent.ParentDisplay.SaveLayoutData();
             };
-            this.BeginAnimation(MobilePanel.HeightProperty, depanimate);
+            this.BeginAnimation(MobilePanel.HeightProperty, shrinkAnimation);
         }
 
         // Serializes back the Content to a string
@@ -248,14 +248,14 @@ namespace CharTracker
                 return null;
             }
 
-            string[] keys = _customString.Split(new char[] { ':' });
-            string[] tempKeys;
+            string[] segments = _customString.Split(new char[] { ':' });
+            string[] parts;
 
-            foreach (string key in keys)
+            foreach (string segment in segments)
             {
-                tempKeys = key.Split(new char[] { '=' });
-                if (tempKeys.Length == 2) { _custHash.Add(tempKeys[0], tempKeys[1]); }
-                if (tempKeys.Length == 1) { _custHash.Add(tempKeys[0], string.Empty); }
+                parts = segment.Split(new char[] { '=' });
+                if (parts.Length == 2) { _custHash.Add(parts[0], parts[1]); }
+                if (parts.Length == 1) { _custHash.Add(parts[0], string.Empty); }
             }
 
             return _custHash;
@@ -295,7 +295,7 @@ namespace CharTracker
         private string _customString = string.Empty;
 
         // This is a rootwindow descentant that is used for DragCapture for the window
-        private Window m_windowDescendant = null;
+        private Window m_rootWindow = null;
 
         // This is the main contextmenu for opening the panels
         protected ContextMenu m_cm;
@@ -350,16 +350,16 @@ namespace CharTracker
                 return;
             }
 
-            FrameworkElement tempParent = this;
+            FrameworkElement ancestor = this;
             m_origGrid = null;
 
             // Get to the root element that is the parent grid and also the first grid. These are needed for 
             // rootwindow sizing and age color calculating
-            while ((tempParent = tempParent.Parent as FrameworkElement) != null)
+            while ((ancestor = ancestor.Parent as FrameworkElement) != null)
             {
                 // m_origGrid keeps the nearest Grid ancestor, which carries the floating panel
                 // during the drag. m_pageGrid stops on the grid named "PageGrid".
-                m_pageGrid = tempParent as Grid;
+                m_pageGrid = ancestor as Grid;
                 if (m_pageGrid != null)
                 {
                     if (m_origGrid == null)
@@ -379,9 +379,9 @@ namespace CharTracker
             }
 
             // Gets the RootWindow element and also keeps a reference to it. Needed for mouse capture
-            while (!(tempParent is Window))
+            while (!(ancestor is Window))
             {
-                if ((tempParent = tempParent.Parent as FrameworkElement) == null)
+                if ((ancestor = ancestor.Parent as FrameworkElement) == null)
                 {
                     break;
                 }
@@ -389,17 +389,17 @@ namespace CharTracker
 
             // Capture keeps mouse input routed to this panel when the pointer leaves it. The
             // window handlers are removed again on button-up.
-            if (tempParent is Window)
+            if (ancestor is Window)
             {
-                m_windowDescendant = tempParent as Window;
-                m_windowDescendant.MouseMove += new MouseEventHandler(Parent_MouseMove);
-                m_windowDescendant.MouseLeftButtonUp += new MouseButtonEventHandler(Parent_MouseLeftButtonUp);
+                m_rootWindow = ancestor as Window;
+                m_rootWindow.MouseMove += new MouseEventHandler(Parent_MouseMove);
+                m_rootWindow.MouseLeftButtonUp += new MouseButtonEventHandler(Parent_MouseLeftButtonUp);
                 eventArgs.MouseDevice.Capture(this);
             }
             else
             {
                 // Window is not exist, unable to continue
-                m_windowDescendant = null;
+                m_rootWindow = null;
                 return;
             }
 
@@ -445,7 +445,7 @@ namespace CharTracker
 
             // The first hit test runs immediately so the gap and highlight appear without waiting
             // for a mouse move.
-            HitTest(eventArgs.MouseDevice.GetPosition(m_windowDescendant));
+            HitTest(eventArgs.MouseDevice.GetPosition(m_rootWindow));
             ChangeHighlight(false);
         }
 
@@ -459,7 +459,7 @@ namespace CharTracker
 
             this.RenderTransform = new TranslateTransform(absolutePoint.X, absolutePoint.Y);
 
-            HitTest(eventArgs.MouseDevice.GetPosition(m_windowDescendant));
+            HitTest(eventArgs.MouseDevice.GetPosition(m_rootWindow));
             ChangeHighlight(false);
         }
 
@@ -467,15 +467,15 @@ namespace CharTracker
         {
             this.RenderTransform = null;
 
-            m_windowDescendant.MouseMove -= new MouseEventHandler(Parent_MouseMove);
-            m_windowDescendant.MouseLeftButtonUp -= new MouseButtonEventHandler(Parent_MouseLeftButtonUp);
+            m_rootWindow.MouseMove -= new MouseEventHandler(Parent_MouseMove);
+            m_rootWindow.MouseLeftButtonUp -= new MouseButtonEventHandler(Parent_MouseLeftButtonUp);
             eventArgs.MouseDevice.Capture(null);
 
             SetZIndexRecursively(0);
 
             this.Opacity = 1;
 
-            HitTest(eventArgs.MouseDevice.GetPosition(m_windowDescendant));
+            HitTest(eventArgs.MouseDevice.GetPosition(m_rootWindow));
 
             // A drop outside any holder returns the panel to the stack panel it came from,
             // appended at the end rather than at its old index.
@@ -523,11 +523,11 @@ namespace CharTracker
             _targetSP.UpdateLayout();
             // After layout, this is the old position relative to the new slot. If the drop point
             // was 40 px above the slot, Y animates from -40 to 0 over 150 ms.
-            Point mainGridPoint = m_pageGrid.TranslatePoint(newLocation, this);
+            Point startOffset = m_pageGrid.TranslatePoint(newLocation, this);
 
             TranslateTransform tt = new TranslateTransform();
-            DoubleAnimation animationx = new DoubleAnimation(mainGridPoint.X, 0, TimeSpan.FromMilliseconds(150));
-            DoubleAnimation animationy = new DoubleAnimation(mainGridPoint.Y, 0, TimeSpan.FromMilliseconds(150));
+            DoubleAnimation animationx = new DoubleAnimation(startOffset.X, 0, TimeSpan.FromMilliseconds(150));
+            DoubleAnimation animationy = new DoubleAnimation(startOffset.Y, 0, TimeSpan.FromMilliseconds(150));
 
             tt.BeginAnimation(TranslateTransform.XProperty, animationx);
             tt.BeginAnimation(TranslateTransform.YProperty, animationy);
@@ -653,10 +653,10 @@ namespace CharTracker
             {
                 case PanelTypes.ATTACK_WORKSPACE:
                 case PanelTypes.DAMAGE_WORKSPACE:
-                    pdmb.ParentPage.ParentDisplay.OpenWorkspaceSelection((PanelModelComboWorkspace)pdmb as PanelModelComboWorkspace);
+                    pdmb.ParentPage.ParentDisplay.OpenWorkspaceSelection((PanelModelComboWorkspace)pdmb);
                     break;
                 case PanelTypes.BASIC_ATTACKS:
-                    pdmb.ParentPage.ParentDisplay.OpenBasicAttackSelection((PanelModelBasicAttack)pdmb as PanelModelBasicAttack);
+                    pdmb.ParentPage.ParentDisplay.OpenBasicAttackSelection((PanelModelBasicAttack)pdmb);
                     break;
                 default:
                     break;
@@ -667,7 +667,7 @@ namespace CharTracker
         {
             PanelDataModelBase pdmb = this.Content as PanelDataModelBase;
             // Content must be a PanelModelFeatures for the note editor to receive it.
-            pdmb.ParentPage.ParentDisplay.OpenNoteEditor((PanelModelFeatures)pdmb as PanelModelFeatures);
+            pdmb.ParentPage.ParentDisplay.OpenNoteEditor((PanelModelFeatures)pdmb);
         }
 
         #endregion
