@@ -125,19 +125,19 @@ namespace CharTracker
             // replaces it when non-empty. Text after '@' names a class feature: "Text@X" skips the
             // element when the character has X, and a bare "@" always skips it.
             desc = ws.RulesElementField(elem, "Short Description");
-            string check = ws.RulesElementField(elem, "_CS_ShortDescription");
-            int index = check.IndexOf("@");
+            string customDesc = ws.RulesElementField(elem, "_CS_ShortDescription");
+            int index = customDesc.IndexOf("@");
             if (index != -1)
             {
-                string clsFeature = check.Substring(index + 1);
+                string clsFeature = customDesc.Substring(index + 1);
                 if (string.IsNullOrEmpty(clsFeature) || ws.FindCharElement(clsFeature, ws.StockTypeClassFeature()) != null)
                 {
                     return false;
                 }
-                check = check.Substring(0, index);
+                customDesc = customDesc.Substring(0, index);
             }
-            if (!string.IsNullOrEmpty(check))
-                desc = check;
+            if (!string.IsNullOrEmpty(customDesc))
+                desc = customDesc;
             return true;
         }
         /// <summary>
@@ -158,7 +158,7 @@ namespace CharTracker
             CharElement* currCharElement = null;
             string currName = em;
             CharElement* currParent = null;
-            string parentName = em;
+            string parentKey = em;
             RulesElement* currRulesElement = null;
                 while ((currCharElement = _ws.IterateCharElements(currCharElement, _type)) != null)
             {
@@ -171,21 +171,21 @@ namespace CharTracker
                     currParent = _ws.CharElementParent(currCharElement);
                     currName = _ws.RulesElementName(currCharElement);
 
-                    parentName = currParent == null ? em : NoteKey(_ws, _ws.CharToRulesElement(currParent));
+                    parentKey = currParent == null ? em : NoteKey(_ws, _ws.CharToRulesElement(currParent));
                     // A note becomes a child only when its parent's note was already collected
                     // earlier in the iteration. Otherwise it is Solo, and the parent's entry is
                     // upgraded in place.
-                    if (em != parentName && Notes.ContainsKey(parentName))
+                    if (em != parentKey && Notes.ContainsKey(parentKey))
                     {
                         // Children are shown one level deep, so a grandchild goes under the
                         // top-level note.
-                        if (_relationType[parentName] == NoteRelation.Child)
-                            parentName = _relationKeys[parentName];
+                        if (_relationType[parentKey] == NoteRelation.Child)
+                            parentKey = _relationKeys[parentKey];
                         // Keys must be unique per character, because Dictionary.Add throws on a
                         // repeated key.
-                        _relationKeys.Add(key, parentName);
+                        _relationKeys.Add(key, parentKey);
                         _relationType.Add(key, NoteRelation.Child);
-                        _relationType[parentName] = NoteRelation.Parent;
+                        _relationType[parentKey] = NoteRelation.Parent;
                     }
                     else
                     {
@@ -197,14 +197,14 @@ namespace CharTracker
                     // The stored note is looked up by key first, then by element name, then falls
                     // back to the default. "EMPTY_STRING" marks a note the user cleared on
                     // purpose.
-                    string temp = _ws.GetTextString("USER_NOTE_" + key);
-                    if (string.IsNullOrEmpty(temp))
-                        temp = _ws.GetTextString("USER_NOTE_" + currName);
-                    if (string.IsNullOrEmpty(temp))
-                        temp = defaultNote;
-                    if ("EMPTY_STRING" == temp)
-                        temp = em;
-                    Notes.Add(key, temp);
+                    string note = _ws.GetTextString("USER_NOTE_" + key);
+                    if (string.IsNullOrEmpty(note))
+                        note = _ws.GetTextString("USER_NOTE_" + currName);
+                    if (string.IsNullOrEmpty(note))
+                        note = defaultNote;
+                    if ("EMPTY_STRING" == note)
+                        note = em;
+                    Notes.Add(key, note);
                }
             }
         }
