@@ -322,7 +322,7 @@ namespace CharTracker
                 return;
             }
 
-            bool isEhancementValid = false;
+            bool isEnhancementValid = false;
             // Position matters: index 0 feeds ClassBonus, 1 FeatBonus and 2 EnhancementBonus in
             // the loop below.
             string[] bonusTypes = new string[3]{"Class", "Feat", "Enhancement"};
@@ -333,14 +333,13 @@ namespace CharTracker
             Score = score.ToString();
             // The base is 10 plus half level, so half level 3 gives 13.
             int basescore = 10 + ws.StockStatHalfLevel();
-            string basescorestr = basescore.ToString();
-            TenPlusHalf = basescorestr;
-            // montotal starts as score minus base, and each bonus found is subtracted from it. The
+            TenPlusHalf = basescore.ToString();
+            // remainder starts as score minus base, and each bonus found is subtracted from it. The
             // remainder goes to MiscBonus2. For example, score 19, base 13, ability 4 and class 1
             // leave 1.
-            int montotal = score - basescore;
+            int remainder = score - basescore;
             int abilityBonus = 0;
-            int miscBonus2 = 0;
+            int otherBonus = 0;
             // A class or feat bonus that is no longer found is cleared, not kept from the last update.
             ClassBonus = null;
             FeatBonus = null;
@@ -356,7 +355,7 @@ namespace CharTracker
                     (0 == string.Compare("Ability", bonusType, true)))
                 {
                     abilityBonus += bonus;
-                    montotal -= bonus;
+                    remainder -= bonus;
                     continue;
                 }
 
@@ -364,7 +363,7 @@ namespace CharTracker
                 for (int i = 0; i < bonusTypes.Length; i++)
                 {
                     // This match is case sensitive. A second bonus of the same type overwrites the
-                    // shown value, but both are still subtracted from montotal.
+                    // shown value, but both are still subtracted from remainder.
                     if (bonusTypes[i] == bonusType)
                     {
                         if (0 == i)
@@ -377,29 +376,29 @@ namespace CharTracker
                         }
                         else
                         {
-                            isEhancementValid = true;
+                            isEnhancementValid = true;
                             EnhancementBonus = 0 == bonus ? null : bonus.ToString();
                         }
 
-                        montotal -= bonus;
+                        remainder -= bonus;
                         bonusTypeFound = true;
                         break;
                     }
                 }
 
-                // Types that match none of the above are added into the local miscBonus2.
+                // Types that match none of the above are added into the local otherBonus.
                 if (false == bonusTypeFound)
                 {
-                    miscBonus2 += bonus;
-                    montotal -= bonus;
+                    otherBonus += bonus;
+                    remainder -= bonus;
                 }
             }
 
             AbilityBonus = 0 == abilityBonus ? null : abilityBonus.ToString();
-            // The local miscBonus2 total feeds MiscBonus1, and the leftover montotal feeds
+            // The local otherBonus total feeds MiscBonus1, and the leftover remainder feeds
             // MiscBonus2.
-            MiscBonus1 = 0 == miscBonus2 ? null : miscBonus2.ToString();
-            MiscBonus2 = 0 == montotal ? null : montotal.ToString();
+            MiscBonus1 = 0 == otherBonus ? null : otherBonus.ToString();
+            MiscBonus2 = 0 == remainder ? null : remainder.ToString();
 
             Conditionals = BasicUtils.BuildConditionalString(ws, Name, false);
 
@@ -408,7 +407,7 @@ namespace CharTracker
             // from happening because we don't have a way to show
             // a misc bonus field.
             //
-            if (false == isEhancementValid)
+            if (false == isEnhancementValid)
             {
                 EnhancementBonus = string.Empty;
             }
