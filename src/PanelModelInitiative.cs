@@ -150,26 +150,26 @@ namespace CharTracker
             //
             int score = ws.GetCharStat("Initiative");
             Score = score.ToString();
-            // montotal starts at the full score. Each shown component is subtracted from it, and
+            // remainder starts at the full score. Each shown component is subtracted from it, and
             // whatever is left becomes MiscMod. For example, score 7, Dex mod 3 and half level 2
             // leave a misc mod of 2.
-            int montotal = score;
+            int remainder = score;
 
             // Dex mod.
             //
             int dexmod = ws.AbilityMod(ws.GetCharStat("Dexterity"));
             DexMod = 0 == dexmod ? null : dexmod.ToString();
-            montotal -= dexmod;
+            remainder -= dexmod;
 
             // Half level.
             //
             int hlvl = ws.StockStatHalfLevel();
             HalfLevel = 0 == hlvl ? null : hlvl.ToString();
-            montotal -= hlvl;
+            remainder -= hlvl;
 
             // Misc mod.
             //
-            MiscMod = 0 == montotal ? null : montotal.ToString();
+            MiscMod = 0 == remainder ? null : remainder.ToString();
 
             // Conditionals.
             //

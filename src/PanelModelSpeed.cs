@@ -94,9 +94,7 @@ namespace CharTracker
             // zero shows as empty.
             MiscBonus = (totalToAssign == 0) ? string.Empty : totalToAssign.ToString();
             
-            string conds = BasicUtils.BuildConditionalString(ws, SpeedTag, false);
-
-            Conditionals = conds;
+            Conditionals = BasicUtils.BuildConditionalString(ws, SpeedTag, false);
         }
     }
 }
