@@ -293,24 +293,24 @@ namespace CharTracker
         }
         // add equipped items
         // equipped items trump equippable items
-        int outi = 0;
-        int cnt = 0;
-        while (cnt < loots_all.Count)
+        int nextRow = 0;
+        int lootIndex = 0;
+        while (lootIndex < loots_all.Count)
         {
           bool erased = false;
-          curLoot = loots_all[cnt];
+          curLoot = loots_all[lootIndex];
           if (ws.CharLootEquip(curLoot.loot) > 0 )
           {
             if (ws.RulesElement_type(curLoot.elem) == ws.StockTypeWeapon() || curLoot.isWeapon)
             {
               if (null != curLoot.ench || curLoot.isWeapon)
               {
-                MagicItemList[outi++].SetItemData(ws, curLoot);
+                MagicItemList[nextRow++].SetItemData(ws, curLoot);
                 loots_done.Add(curLoot);
                 loots_all.Remove(curLoot);
                 erased = true;
-                // Once outi passes 3, all four weapon rows are full.
-                if (outi > 3)
+                // Once nextRow passes 3, all four weapon rows are full.
+                if (nextRow > 3)
                 {
                   break;
                 }
@@ -319,24 +319,24 @@ namespace CharTracker
           }
           if (!erased)
           {
-            cnt++;
+            lootIndex++;
           }
         }
         // go through for things that only take weapon slots.
-        cnt = 0;
-        while (outi < 4 && cnt < loots_all.Count)
+        lootIndex = 0;
+        while (nextRow < 4 && lootIndex < loots_all.Count)
         {
           bool erased = false;
-          curLoot = loots_all[cnt];
+          curLoot = loots_all[lootIndex];
           if (ws.RulesElement_type(curLoot.elem) == ws.StockTypeWeapon() || curLoot.isWeapon)
           {
-            if (null != loots_all[cnt].ench || curLoot.isWeapon)
+            if (null != loots_all[lootIndex].ench || curLoot.isWeapon)
             {
-              MagicItemList[outi++].SetItemData(ws, curLoot);
+              MagicItemList[nextRow++].SetItemData(ws, curLoot);
               loots_done.Add(curLoot);
               loots_all.Remove(curLoot);
               erased = true;
-              if (outi > 3)
+              if (nextRow > 3)
               {
                 break;
               }
@@ -344,34 +344,34 @@ namespace CharTracker
           }
           if (!erased)
           {
-            cnt++;
+            lootIndex++;
           }
         }
         // need to add at least four slots for weapons.
-        if (outi < 4)
+        if (nextRow < 4)
         {
-          outi = 4;
+          nextRow = 4;
         }
         // go through slots in order.
-        for (int oi = 0; oi < approved_slots.Length; oi++)
+        for (int slotIndex = 0; slotIndex < approved_slots.Length; slotIndex++)
         {
-          string slot = approved_slots[oi];
+          string slot = approved_slots[slotIndex];
           {
-            bool added_from_not_equipped = false;
+            bool added_equipped = false;
             CharLootHolder firstOfSlot = null;
             for (int i = 0; i < loots_all.Count; i++)
             {
               curLoot = loots_all[i];
               string item_slot = ws.RulesElementField(curLoot.elem, "Item Slot");
-              if (item_slot == equal_slots[oi])
+              if (item_slot == equal_slots[slotIndex])
               {
                 // we prefer an equipped item in this slot
                 if (ws.CharLootEquip(curLoot.loot) > 0)
                 {
-                  MagicItemList[outi++].SetItemData(ws, curLoot);
+                  MagicItemList[nextRow++].SetItemData(ws, curLoot);
                   loots_done.Add(curLoot);
                   loots_all.Remove(curLoot);
-                  added_from_not_equipped = true;
+                  added_equipped = true;
                   break;
                 }
                 else if (null == firstOfSlot)
@@ -381,17 +381,17 @@ namespace CharTracker
                 }
               }
             }
-            if (!added_from_not_equipped)
+            if (!added_equipped)
             {
               // we couldn't find an equipped item of this slot. add un-equipped.
               if (null != firstOfSlot)
               {
-                MagicItemList[outi].SetItemData(ws, firstOfSlot);
+                MagicItemList[nextRow].SetItemData(ws, firstOfSlot);
                 loots_done.Add(firstOfSlot);
                 loots_all.Remove(firstOfSlot);
               }
               // The row advances even when nothing matched, leaving that slot's row blank.
-              outi++;
+              nextRow++;
             }
           }
         }
@@ -399,8 +399,8 @@ namespace CharTracker
         while (loots_all.Count > 0)
         {
           curLoot = loots_all[0];
-          MagicItemList[outi++].SetItemData(ws, curLoot);
-          if (outi >= limit)
+          MagicItemList[nextRow++].SetItemData(ws, curLoot);
+          if (nextRow >= limit)
           {
             MagicItemList.Add(new PanelItemModelMagicItem(string.Empty));
           }
@@ -408,12 +408,12 @@ namespace CharTracker
           loots_all.Remove(curLoot);
         }
         // make sure the limit is at least 25
-        if (outi < limit)
+        if (nextRow < limit)
         {
-          outi = limit;
+          nextRow = limit;
         }
         // remove empty space as needed
-        while (MagicItemList.Count > outi)
+        while (MagicItemList.Count > nextRow)
         {
           MagicItemList.RemoveAt(MagicItemList.Count - 1);
         }
@@ -502,9 +502,9 @@ namespace CharTracker
       }
       // The ?: applies to the whole || expression. Weapon and implement rows always show their
       // item slot. Other items show it only in unlabeled leftover rows that have a slot.
-      string item_type = curLoot.isWeapon
+      string slot_suffix = curLoot.isWeapon
         || (string.IsNullOrEmpty(SlotName) && !string.IsNullOrEmpty(item_slot )) ? (" (" + item_slot + ")") : string.Empty;
-      string display = name + item_type + curLoot.GetCountStr(ws) + eq;
+      string display = name + slot_suffix + curLoot.GetCountStr(ws) + eq;
       string usename = "USAGE_" + name;
 
       ItemName = name;
