@@ -71,22 +71,22 @@ namespace CharTracker
             // Builds the entry that ApplyLayout reads back: the type, then ';' and the settings
             // joined by ':'. A collapsed resizable panel of height 200 gives
             // "TYPE;Height=200:Expanded=False", and an expanded plain panel gives just "TYPE".
-            string serializeType = this.PanelType.ToString();
-            string typeExpansion = SerializeSpecific();
+            string entry = this.PanelType.ToString();
+            string settings = SerializeSpecific();
 
             // Only the collapsed state is written; a missing flag means expanded.
             if (!this.IsExpanded)
             {
-                if (typeExpansion != string.Empty)
-                    typeExpansion += ":";
-                typeExpansion += "Expanded=False";
+                if (settings != string.Empty)
+                    settings += ":";
+                settings += "Expanded=False";
             }
 
             // No ';' is added when there is nothing to save.
-            if (typeExpansion != string.Empty)
-                serializeType += ';' + typeExpansion;
+            if (settings != string.Empty)
+                entry += ';' + settings;
 
-            return serializeType;
+            return entry;
         }
 
         /// <summary>

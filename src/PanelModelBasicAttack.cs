@@ -37,10 +37,10 @@ namespace CharTracker
 
             SelectedWeapons.Clear();
 
-            foreach (WeaponSelection wsh in WeaponHolder.GetBasicAttackWeapons)
+            foreach (WeaponSelection selection in WeaponHolder.GetBasicAttackWeapons)
             {
-                if(wsh.Selected)
-                    SelectedWeapons.Add(wsh);
+                if(selection.Selected)
+                    SelectedWeapons.Add(selection);
             }
         }
 

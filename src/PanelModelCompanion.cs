@@ -150,14 +150,14 @@ namespace CharTracker
 
                 int hp = (int)workspace.BeastHitPoints();
                 string companionName = workspace.GetTextString(COMPANION_NAME_TS);
-                string examplesAppearance = workspace.GetTextString(COMPANION_APPEARANCE_TS);
+                string appearance = workspace.GetTextString(COMPANION_APPEARANCE_TS);
 
                 // With companion name "Rex", level 5 and appearance "grey wolf" this gives "Rex -
                 // Level 5 grey wolf". Without a name, the element name is used and the dash is
                 // dropped. Without an appearance, the text ends in a space.
                 Name = (string.IsNullOrEmpty(companionName) ? workspace.RulesElementName(compElement) : companionName + " -") 
                     + " Level " + workspace.Level().ToString() + " " +
-                    (string.IsNullOrEmpty(examplesAppearance) ? String.Empty : examplesAppearance);
+                    (string.IsNullOrEmpty(appearance) ? String.Empty : appearance);
                 Str = workspace.BeastAbilityScore(BeastAbilityScores.Strength).ToString();
                 Con = workspace.BeastAbilityScore(BeastAbilityScores.Constitution).ToString();
                 Dex = workspace.BeastAbilityScore(BeastAbilityScores.Dexterity).ToString();
@@ -203,11 +203,11 @@ namespace CharTracker
 
                 for (int i = 0; i < skillsArr.Length; i++)
                 {
-                    RulesElement *temp = workspace.FindRulesElement(skillsArr[i].Trim(), workspace.StockTypeSkill());
-                    if (null != temp) // Only add skills we actually found.
+                    RulesElement *skillElement = workspace.FindRulesElement(skillsArr[i].Trim(), workspace.StockTypeSkill());
+                    if (null != skillElement) // Only add skills we actually found.
                     {
                         if (concatSkills.Length > 0) concatSkills += ", "; // Don't add the comma for the first.
-                        concatSkills += workspace.RulesElementName(temp);
+                        concatSkills += workspace.RulesElementName(skillElement);
                     }
                 }
 

@@ -11,10 +11,10 @@ namespace CharTracker
 {
     public class PanelModelPowerList : PanelDataModelBase
     {
-        private string _pp;
+        private string _powerPoints;
         private ObservableList<PanelItemModelPowerBase> _powerList;
 
-        public string PowerPoints { get { return _pp; } set { UpdatePropertyValue("PowerPoints", ref _pp, value); } }
+        public string PowerPoints { get { return _powerPoints; } set { UpdatePropertyValue("PowerPoints", ref _powerPoints, value); } }
 
         [OwnedList()]
         public ObservableList<PanelItemModelPowerBase> PowerList { get { return _powerList; } set { UpdatePropertyValue("PowerList", ref _powerList, value); } }
@@ -280,21 +280,21 @@ namespace CharTracker
                 // element, but only the first four uses have flags.
                 NumUses = (PowerListingTypes.AtWill == cat ? 0 : ws.RulesElementEncounterUses(elem));
 
-                string which = @"USAGE_" + Name;
+                string usageKey = @"USAGE_" + Name;
 
                 // Restoring a flag that reads true goes through the setter and writes the same
                 // value back to the workspace.
                 if (NumUses > 0)
-                    IsUsed1 = BasicUtils.GetWorkspaceStringAsBool(ws, which);
+                    IsUsed1 = BasicUtils.GetWorkspaceStringAsBool(ws, usageKey);
 
                 if (NumUses > 1)
-                    IsUsed2 = BasicUtils.GetWorkspaceStringAsBool(ws, which + @"2");
+                    IsUsed2 = BasicUtils.GetWorkspaceStringAsBool(ws, usageKey + @"2");
 
                 if (NumUses > 2)
-                    IsUsed3 = BasicUtils.GetWorkspaceStringAsBool(ws, which + @"3");
+                    IsUsed3 = BasicUtils.GetWorkspaceStringAsBool(ws, usageKey + @"3");
 
                 if (NumUses > 3)
-                    IsUsed4 = BasicUtils.GetWorkspaceStringAsBool(ws, which + @"4");
+                    IsUsed4 = BasicUtils.GetWorkspaceStringAsBool(ws, usageKey + @"4");
             }
             else
             {
