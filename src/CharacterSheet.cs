@@ -28,14 +28,14 @@ namespace CharTracker
             ((BaseOwnedObject<ICharacterBuilderState>)m_characterData).Owner = this;
         }
         //CTOR MEANT SPECIFICALLY FOR INTEGRATION WITH CB
-        public CharacterSheet(D20Workspace ws, CharacterBuilderData characterData, Action<bool, bool> u, Action ds)
+        public CharacterSheet(D20Workspace ws, CharacterBuilderData characterData, Action<bool, bool> update, Action save)
         {
             m_windows = new List<CharTrackerWindow>();
 
             m_workspace = ws;
             m_characterData = characterData;
-            stored_update = u;
-            stored_save = ds;
+            stored_update = update;
+            stored_save = save;
 
             // The window list was just created empty, so this reaches no window yet.
             UpdateAllWindows();
@@ -109,8 +109,8 @@ namespace CharTracker
             Workspace.Reset();
             if (!Workspace.Load(filename))
             {
-                string str = Workspace.Error();
-                return str != "" ? str : "Error loading character file";
+                string error = Workspace.Error();
+                return error != "" ? error : "Error loading character file";
             }
             Workspace.Update();
 
