@@ -80,13 +80,13 @@ namespace CharTracker
         {
             get
             {
-                string userInput = ws.GetTextString("PortraitZoomScale");
-                if (userInput != "")
+                string scaleText = ws.GetTextString("PortraitZoomScale");
+                if (scaleText != "")
                 {
                     try
                     {
                         // Missing or unparsable input means a scale of 1.0.
-                        return double.Parse(userInput);
+                        return double.Parse(scaleText);
                     }
                     catch { }
                 }
