@@ -1316,7 +1316,7 @@ namespace CharTracker
                         while (cardIndex < PowerCardList.Count && PowerCardList[cardIndex].Visibility != Visibility.Visible) {
                             cardIndex++;
                         }
-                        if(cardIndex < PowerCardList.Count && cardIndex < PowerCardList.Count) {
+                        if(cardIndex < PowerCardList.Count) {
                             pl.PowerCards.Add(PowerCardList[cardIndex++]);
                         }
                     }
@@ -1695,7 +1695,7 @@ namespace CharTracker
             HashTable general = new HashTable();
             string[] serGeneral = serPages[0].Split(separatorColumn);
             foreach (string serGenProp in serGeneral) {
-                string[] prop = serGenProp.Split('=');
+                string[] prop = serGenProp.Split(separatorProp);
                 if (prop.Length == 2) {
                     general.Add(prop[0], prop[1]);
                 }
@@ -1767,7 +1767,7 @@ namespace CharTracker
                 HashTable props = new HashTable();
                 string[] serProps = serPage[0].Split(separatorPanel);
                 foreach (string serProp in serProps) {
-                    string[] prop = serProp.Split('=');
+                    string[] prop = serProp.Split(separatorProp);
                     if (prop.Length == 2) {
                         props.Add(prop[0], prop[1]);
                     }

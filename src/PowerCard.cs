@@ -746,7 +746,7 @@ namespace CharTracker
         #endregion
 
         #region Description Abbreviation Functions
-        public string GetAbbreivatedActionTypeString(string strActionType)
+        public string GetAbbreviatedActionTypeString(string strActionType)
         {
             if ( (null == strActionType) || (string.Empty == strActionType))
             {

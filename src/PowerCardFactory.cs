@@ -100,7 +100,6 @@ namespace CharTracker
             if (null == power) return null;
 
             string powType = parent.Workspace.RulesElementField(power, "Power Type");
-            parent.Workspace.RulesElementName(power);
 
             // Only a Utility Power Type is kept; otherwise Power Usage decides the card. For
             // example, "Daily (Special)" becomes "Daily" and an empty usage becomes "Utility".

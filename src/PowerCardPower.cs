@@ -286,7 +286,7 @@ namespace CharTracker {
             AdditionalEffectsText = "ADDITIONAL EFFECTS";
             if (null != _rulesElem) {
                 Keywords = _workspace.RulesElementField(_rulesElem, "Keywords");
-                Action = GetAbbreivatedActionTypeString(_workspace.RulesElementField(_rulesElem, "Action Type"));
+                Action = GetAbbreviatedActionTypeString(_workspace.RulesElementField(_rulesElem, "Action Type"));
                 if (setPage) {
                     Page = GetAbbreviatedBookString(_workspace.RulesElementSource(_rulesElem));
                 }
@@ -453,7 +453,6 @@ namespace CharTracker {
             // breakdowns) use the melee-preferred reading.
             if (_workspace.IsDualPower(_rulesElem) && null != weapon && _workspace.IsDualWeapon(weapon)) {
                 stats = _workspace.PowerStats(weapon, _rulesElem, D20Workspace.PREFER_MELEE);
-                _workspace.PowerStats(weapon, _rulesElem, D20Workspace.PREFER_RANGE);
             }
             else {
                 stats = _workspace.PowerStats(weapon, _rulesElem);
